@@ -1,0 +1,5 @@
+using Agilent.SAPhysics.AlignData.CalFiles;
+
+namespace Agilent.SAPhysics.AlignData.CalFileItem
+{ 
+}

@@ -1,0 +1,3 @@
+namespace Agilent.SAPhysics.AlignData.CalFiles
+{
+}
