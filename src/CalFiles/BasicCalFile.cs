@@ -3,8 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Linq.Expressions;
 using System.Data.SqlClient;
-using Agilent.SAPhysics.LibUtil;
-using Agilent.PhysicsServices;
 using System.Data.Linq;
 using System.Diagnostics;
 using System.Reflection.Emit;

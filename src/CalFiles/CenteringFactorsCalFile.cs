@@ -9,7 +9,6 @@ using System.Data.SqlClient;
 using System.Reflection;
 using System.Reflection.Emit;
 using System.Data.Linq.Mapping;
-using Agilent.SAPhysics.AlignData.CalFileDB;
 using Agilent.SAPhysics.AlignData;
 
 namespace Agilent.SAPhysics.AlignData.CalFiles
@@ -666,7 +665,7 @@ namespace Agilent.SAPhysics.AlignData.CalFiles
 
             FieldBuilder fb = tb.DefineField("m_" + name, fieldType, FieldAttributes.Private);
 
-            PropertyBuilder pb = tb.DefineProperty(name, PropertyAttributes.None, fieldType, null);
+            PropertyBuilder pb = tb.DefineProperty(name, System.Reflection.PropertyAttributes.None, fieldType, null);
 
             MethodBuilder setFooMethod = tb.DefineMethod("set_" + name,
                                                       MethodAttributes.FamANDAssem | MethodAttributes.Family | MethodAttributes.Virtual | MethodAttributes.HideBySig | MethodAttributes.VtableLayoutMask | MethodAttributes.SpecialName,

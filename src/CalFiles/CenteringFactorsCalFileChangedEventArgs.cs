@@ -1,5 +1,4 @@
 using System;
-using Agilent.PhysicsServices.AlignData.CalFiles;
 
 namespace Agilent.SAPhysics.AlignData.CalFiles
 {

@@ -7,11 +7,9 @@ using System.Diagnostics;
 using System.Linq;
 using System.Linq.Expressions;
 using System.Text;
-using Agilent.PhysicsServices.AlignData.Configuration;
 using System.Reflection;
 using System.Reflection.Emit;
 using System.Collections.Generic;
-using Agilent.PhysicsServices.AlignData.CalFiles;
 using System.Management;
 using System.Runtime.InteropServices;
 

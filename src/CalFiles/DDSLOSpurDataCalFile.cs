@@ -4,7 +4,6 @@ using System.Data.Linq.Mapping;
 using System.Data.SqlClient;
 using System.Data.EntityClient;
 using System.Data.Objects;
-using Agilent.SAPhysics.Services;
 
 namespace Agilent.SAPhysics.AlignData.CalFiles
 {

@@ -1,4 +1,3 @@
-using Agilent.PhysicsServices;
 using System.Data.SqlClient;
 
 namespace Agilent.SAPhysics.AlignData.CalFiles

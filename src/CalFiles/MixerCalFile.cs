@@ -1059,7 +1059,7 @@ namespace Agilent.SAPhysics.AlignData.CalFiles
             FieldBuilder fb = tb.DefineField("m_" + name, fieldType, FieldAttributes.Private);
 
             //Now Emit this as the property
-            PropertyBuilder pb = tb.DefineProperty(name, PropertyAttributes.None, fieldType, null);
+            PropertyBuilder pb = tb.DefineProperty(name, System.Reflection.PropertyAttributes.None, fieldType, null);
 
             //the set property
             MethodBuilder myMethodSetBuilder =

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Reflection;
 using System.Linq;
-using Agilent.PhysicsServices;
 using System.Data.SqlClient;
 using System.Data.Linq.Mapping;
 using System.Data.Linq;
