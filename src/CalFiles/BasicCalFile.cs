@@ -38,11 +38,12 @@ namespace Agilent.SAPhysics.AlignData.CalFiles
         /// </summary>
         Dictionary<int, double> m_pendingAdds;
         /// <summary>
-        /// Shared by all instances, so every generated table type lives in one dynamic module. Each
-        /// table name can be defined only once in it, because DefineType rejects a duplicate name.
+        /// Shared by all instances, so every generated table type lives in one dynamic module. A
+        /// table name and value column are defined once in it and their type is reused.
         /// </summary>
         static AssemblyBuilder m_AssemblyBuilder;
         static ModuleBuilder m_ModuleBuilder;
+        static Dictionary<string, Type> m_BuiltTypes = new Dictionary<string, Type>();
         /// <summary>
         /// ItemChanged event is invoked when an item changes in the cal file. 
         /// </summary>
@@ -695,9 +696,13 @@ namespace Agilent.SAPhysics.AlignData.CalFiles
                 m_ModuleBuilder = m_AssemblyBuilder.DefineDynamicModule(assemblyName);
             }
 
-            // Defining the same table name twice in the shared module fails, so each table name
-            // can back only one generated type per process.
-            TypeBuilder tb = m_ModuleBuilder.DefineType(tableName, TypeAttributes.Public);
+            // DefineType rejects a duplicate name, so a table and column built before reuse their type.
+            string typeName = tableName + "/" + m_CurrentValueColumn;
+            if (m_BuiltTypes.ContainsKey(typeName))
+            {
+                return m_BuiltTypes[typeName];
+            }
+            TypeBuilder tb = m_ModuleBuilder.DefineType(typeName, TypeAttributes.Public);
             tb.AddInterfaceImplementation(typeof(IGenericCalTable));
 
             // Build the fields and properties
@@ -748,7 +753,8 @@ namespace Agilent.SAPhysics.AlignData.CalFiles
                                                            );
             propValue.SetCustomAttribute(valueAttrBuilder);
 
-            return tb.CreateType();
+            m_BuiltTypes[typeName] = tb.CreateType();
+            return m_BuiltTypes[typeName];
         }
 
         /// <summary>
