@@ -72,6 +72,11 @@ namespace SqlServerStandIn
             var names = new List<string>();
             var types = new List<TypeInfo>();
             long count = 0;
+            bool ownTransaction = !m_InTransaction;
+            if (ownTransaction)
+            {
+                Execute("BEGIN");
+            }
             try
             {
                 while (reader.BaseStream.Position < message.Length)
@@ -84,7 +89,7 @@ namespace SqlServerStandIn
                         {
                             reader.ReadUInt32();
                             reader.ReadUInt16();
-                            types.Add(TypeInfo.Read(reader, true));
+                            types.Add(TypeInfo.Read(reader));
                             names.Add(Encoding.Unicode.GetString(reader.ReadBytes(reader.ReadByte() * 2)));
                         }
                     }
@@ -110,9 +115,17 @@ namespace SqlServerStandIn
             }
             catch (SqliteException e)
             {
+                if (ownTransaction)
+                {
+                    Execute("ROLLBACK");
+                }
                 response.Error(ErrorNumber(e), e.Message, m_Server.ServerName);
                 response.Done(0xFD, DoneError, 0, 0);
                 return;
+            }
+            if (ownTransaction)
+            {
+                Execute("COMMIT");
             }
             response.Done(0xFD, DoneCount, 0, count);
         }

@@ -188,7 +188,7 @@ namespace SqlServerStandIn
             Token first = words[0];
             Token previous = words[words.Count - 1];
             if (previous.Is("UNION") || previous.Is("ALL") || previous.Is("EXCEPT") || previous.Is("INTERSECT") || previous.Is("AS")
-                || previous.Is("ON") || previous.IsSymbol("("))
+                || previous.IsSymbol("(") || (previous.Is("ON") && !first.Is("SET")))
             {
                 return false;
             }

@@ -393,7 +393,7 @@ namespace SqlServerStandIn
                 {
                     string name = Encoding.Unicode.GetString(reader.ReadBytes(reader.ReadByte() * 2));
                     reader.ReadByte();
-                    var type = TypeInfo.Read(reader, false);
+                    var type = TypeInfo.Read(reader);
                     values.Add(new KeyValuePair<string, object>(name, type.ReadValue(reader)));
                 }
                 if (reader.BaseStream.Position < message.Length)

@@ -97,7 +97,7 @@ namespace SqlServerStandIn
             return type == 0xE7 || type == 0xEF || type == 0x63;
         }
 
-        public static TypeInfo Read(BinaryReader reader, bool bulk)
+        public static TypeInfo Read(BinaryReader reader)
         {
             var info = new TypeInfo { Type = reader.ReadByte() };
             switch (info.Type)

@@ -139,6 +139,23 @@ namespace AlignData.Tests
         }
 
         [Fact]
+        public void CopyFromAnotherDatabaseReplacesTheRowsAndNotifies()
+        {
+            using (var master = Database("(1, 0.1)", "(2, 0.2)", "(3, 0.30000000000000004)"))
+            using (var local = Database("(1, 9.0)", "(8, 8.0)"))
+            {
+                var cal = Cal(local);
+                Assert.Equal(9.0, cal[1]);
+                var notified = new List<int>();
+                cal.ItemChanged += (sender, e) => notified.Add(e.Index);
+                cal.CopyFrom(master);
+                Assert.Equal(new Dictionary<int, double> { { 1, 0.1 }, { 2, 0.2 }, { 3, 0.1 + 0.2 } }, Cal(local).GetTable());
+                Assert.Equal(0.1, cal[1]);
+                Assert.Equal(new[] { 1, 2, 3 }, notified.OrderBy(i => i));
+            }
+        }
+
+        [Fact]
         public void BlankEmptiesTheTableAndRaisesBlanked()
         {
             using (var connection = Database("(1, 1.0)", "(2, 2.0)"))
