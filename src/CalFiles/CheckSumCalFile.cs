@@ -190,6 +190,7 @@ namespace Agilent.SAPhysics.AlignData.CalFiles
                 m_NotifyAllGenericMethod = typeof(CheckSumCalFile).GetMethod("NotifyAll", BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.Instance).MakeGenericMethod(m_GenCalTableType);                
                 m_CopyGenericMethod = typeof(CheckSumCalFile).GetMethod("Copy", BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.Instance, null, new Type[] { typeof(SqlConnection) }, null).MakeGenericMethod(m_GenCalTableType);                
                 m_GetEntireTableGenericMethod = typeof(CheckSumCalFile).GetMethod("GetEntireTable", BindingFlags.NonPublic | BindingFlags.Instance).MakeGenericMethod(m_GenCalTableType);
+                m_BlankGenericMethod = typeof(CheckSumCalFile).GetMethod("Blank", BindingFlags.NonPublic | BindingFlags.Instance).MakeGenericMethod(m_GenCalTableType);
 
 
 				m_Initialized = true;
@@ -352,6 +353,16 @@ namespace Agilent.SAPhysics.AlignData.CalFiles
             return retVal;
 		}
 		
+		// Queues the deletion of every row; Blank submits it.
+		private void Blank<T>() where T : class, ICheckSumCalTable, new()
+		{
+			lock (m_DatabaseConnection)
+			{
+				Table<T> dataBase = m_dataBase.GetTable<T>();
+				dataBase.DeleteAllOnSubmit(dataBase.Select(calFile => calFile).ToList());
+			}
+		}
+
 		private void Copy<T>(SqlConnection fromDb) where T : class, ICheckSumCalTable
 		{
 			lock (m_DatabaseConnection)

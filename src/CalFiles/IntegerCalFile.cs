@@ -107,6 +107,7 @@ namespace Agilent.SAPhysics.AlignData.CalFiles
         /// </summary>
         static private AssemblyBuilder m_AssemblyBuilder;
         static private ModuleBuilder m_ModuleBuilder;
+        static private Dictionary<string, Type> m_BuiltTypes = new Dictionary<string, Type>();
         #endregion
 
         /// <summary>
@@ -282,8 +283,7 @@ namespace Agilent.SAPhysics.AlignData.CalFiles
                         CurrentValueColumn = DefaultValueColumn;
                     }
                 }
-                // Each call to BuildCalTableType emits a type named after the table, so the same
-                // table name must not be built twice in one process.
+                // A table and value column built before in this process reuse their type.
                 m_GenCalTableType = BuildCalTableType(tableName);
                 MethodInfo method = typeof(IntegerCalFile).
                     GetMethod("GetFileValue",
@@ -299,6 +299,11 @@ namespace Agilent.SAPhysics.AlignData.CalFiles
                     GetMethod("AddNewIndexes",
                               BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.Public);
                 m_AddNewIndexesGenericMethod = method.MakeGenericMethod(new Type[] { m_GenCalTableType });
+
+                method = typeof(IntegerCalFile).
+                    GetMethod("Blank",
+                              BindingFlags.NonPublic | BindingFlags.Instance);
+                m_BlankGenericMethod = method.MakeGenericMethod(new Type[] { m_GenCalTableType });
 
                 // Copy is overloaded, so the parameter type list chooses between the SqlConnection
                 // and the Dictionary version.
@@ -600,6 +605,19 @@ namespace Agilent.SAPhysics.AlignData.CalFiles
             }
         }
         /// <summary>
+        /// Queues the deletion of every row; Blank submits it.
+        /// </summary>
+        /// <typeparam name="T"></typeparam>
+        private void Blank<T>() where T : class, IIntegerCalTable, new()
+        {
+            lock (m_DatabaseConnection)
+            {
+                Table<T> calFileTable = m_dataBase.GetTable<T>();
+                calFileTable.DeleteAllOnSubmit(calFileTable.Select(calFile => calFile).ToList());
+            }
+        }
+
+        /// <summary>
         /// This version of the method, used through reflection
         /// allows a target Linq data class to be used.
         /// </summary>
@@ -792,9 +810,14 @@ namespace Agilent.SAPhysics.AlignData.CalFiles
                     m_AssemblyBuilder.DefineDynamicModule(
                     dynamicAssemblyName);
             }
-            // The type name is the table name, and a name already defined in the module makes
-            // DefineType throw.
-            TypeBuilder tb = m_ModuleBuilder.DefineType(tableName, TypeAttributes.Public);
+            // A name already defined in the module makes DefineType throw, so a table and value
+            // column built before reuse their type.
+            string typeName = tableName + "/" + m_CurrentValueColumn;
+            if (m_BuiltTypes.ContainsKey(typeName))
+            {
+                return m_BuiltTypes[typeName];
+            }
+            TypeBuilder tb = m_ModuleBuilder.DefineType(typeName, TypeAttributes.Public);
             tb.AddInterfaceImplementation(typeof(IIntegerCalTable));
             Type intType = typeof(int);
             PropertyBuilder indexBuilder = BuildFieldAndProperty(tb, "Index", intType);
@@ -838,7 +861,8 @@ namespace Agilent.SAPhysics.AlignData.CalFiles
 
             // Attributes must be attached in the same order the properties were defined, or
             // CreateType fails at run time.
-            return tb.CreateType();
+            m_BuiltTypes[typeName] = tb.CreateType();
+            return m_BuiltTypes[typeName];
         }
         /// <summary>
         /// Creates the property using a Field that has "m_" prepended; e.g. "m_x"
