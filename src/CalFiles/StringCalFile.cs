@@ -38,11 +38,12 @@ namespace Agilent.SAPhysics.AlignData.CalFiles
         private Dictionary<string, string> m_pendingAdds;
 
         /// <summary>
-        /// Static, so every instance shares one dynamic assembly and module. A second type with the
-        /// same table name in that module would make DefineType fail.
+        /// Static, so every instance shares one dynamic assembly and module. DefineType refuses a
+        /// name twice, so a table and columns built before reuse their type.
         /// </summary>
         private static AssemblyBuilder m_AssemblyBuilder = null;
         private static ModuleBuilder m_ModuleBuilder = null;
+        private static Dictionary<string, Type> m_BuiltTypes = new Dictionary<string, Type>();
 
         public StringCalFile()
         {
@@ -240,6 +241,9 @@ namespace Agilent.SAPhysics.AlignData.CalFiles
                 MethodInfo getEntireTableMethod = typeof(StringCalFile).GetMethod("GetEntireTable", BindingFlags.NonPublic | BindingFlags.Instance);
                 m_GetEntireTableGenericMethod = getEntireTableMethod.MakeGenericMethod(m_GenCalTableType);
 
+                MethodInfo blankMethod = typeof(StringCalFile).GetMethod("Blank", BindingFlags.Instance | BindingFlags.NonPublic);
+                m_BlankGenericMethod = blankMethod.MakeGenericMethod(m_GenCalTableType);
+
                 // Set last, so a throw earlier in this method leaves the object uninitialized and
                 // the next call tries again.
                 m_Initialized = true;
@@ -412,6 +416,18 @@ namespace Agilent.SAPhysics.AlignData.CalFiles
             }
         }
 
+        /// <summary>
+        /// Queues the deletion of every row; Blank submits it.
+        /// </summary>
+        private void Blank<T>() where T : class, IStringCalTable, new()
+        {
+            lock (m_DatabaseConnection)
+            {
+                Table<T> calTable = m_dataBase.GetTable<T>();
+                calTable.DeleteAllOnSubmit(calTable.Select(calFile => calFile).ToList());
+            }
+        }
+
         private void Copy<T>(SqlConnection fromDb) where T : class, IStringCalTable
         {
             lock (m_DatabaseConnection)
@@ -577,9 +593,12 @@ namespace Agilent.SAPhysics.AlignData.CalFiles
                 m_ModuleBuilder = m_AssemblyBuilder.DefineDynamicModule(assemblyName);
             }
             
-            // The type name is the table name, so this fails if the same name is defined again in
-            // the shared module.
-            TypeBuilder tb = m_ModuleBuilder.DefineType(tableName, TypeAttributes.Public);
+            string typeName = tableName + "/" + m_IndexColumnName + "/" + m_CurrentValueColumn;
+            if (m_BuiltTypes.ContainsKey(typeName))
+            {
+                return m_BuiltTypes[typeName];
+            }
+            TypeBuilder tb = m_ModuleBuilder.DefineType(typeName, TypeAttributes.Public);
             tb.AddInterfaceImplementation(typeof(IStringCalTable));
 
             PropertyBuilder indexPropertyBuilder = BuildFieldAndProperty(tb, "Index", typeof(string));
@@ -639,7 +658,8 @@ namespace Agilent.SAPhysics.AlignData.CalFiles
             );
             valuePropertyBuilder.SetCustomAttribute(customAttrValueBuilder);
 
-            return tb.CreateType();
+            m_BuiltTypes[typeName] = tb.CreateType();
+            return m_BuiltTypes[typeName];
         }
 
         /// <summary>

@@ -255,6 +255,10 @@ namespace Agilent.SAPhysics.AlignData.CalFiles
 
                 m_GetInternalTableGenericMethod = it_mi.MakeGenericMethod(m_GenCalTableType);
 
+                MethodInfo blank_mi = typeof(StringIndexedCalFile).GetMethod("Blank", BindingFlags.NonPublic | BindingFlags.Instance);
+
+                m_BlankGenericMethod = blank_mi.MakeGenericMethod(m_GenCalTableType);
+
                 // Set last, so an exception part way through leaves the instance uninitialized and
                 // the next call rebuilds everything.
                 m_Initialized = true;
@@ -395,6 +399,18 @@ namespace Agilent.SAPhysics.AlignData.CalFiles
                 // Once cleared, GetFileValue can no longer find these keys through the cache. They
                 // are visible only through the change tracker and database after submit.
                 m_pendingAdds.Clear();
+            }
+        }
+
+        /// <summary>
+        /// Queues the deletion of every row; Blank submits it.
+        /// </summary>
+        private void Blank<T>() where T : class, IStringIndexedCalTable, new()
+        {
+            lock (m_DatabaseConnection)
+            {
+                Table<T> calTable = m_dataBase.GetTable<T>();
+                calTable.DeleteAllOnSubmit(calTable.Select(calFile => calFile).ToList());
             }
         }
 

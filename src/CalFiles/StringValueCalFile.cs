@@ -43,10 +43,11 @@ namespace Agilent.SAPhysics.AlignData.CalFiles
 
         /// <summary>
         /// Shared by all instances. The dynamic assembly and module are created once, and each
-        /// Initialize defines a further type in the same module named after the table.
+        /// table and value column gets one type in the same module, reused by later instances.
         /// </summary>
         private static AssemblyBuilder m_AssemblyBuilder = null;
         private static ModuleBuilder m_ModuleBuilder = null;
+        private static Dictionary<string, Type> m_BuiltTypes = new Dictionary<string, Type>();
 
         #endregion
 
@@ -347,6 +348,18 @@ namespace Agilent.SAPhysics.AlignData.CalFiles
             }
 
         }
+        /// <summary>
+        /// Queues the deletion of every row; Blank submits it.
+        /// </summary>
+        private void Blank<T>() where T : class, IStringValueCalTable, new()
+        {
+            lock (m_DatabaseConnection)
+            {
+                Table<T> calTable = m_dataBase.GetTable<T>();
+                calTable.DeleteAllOnSubmit(calTable.Select(calFile => calFile).ToList());
+            }
+        }
+
         private void Copy<T>(SqlConnection fromDb) where T : class, IStringValueCalTable
         {
             lock (m_DatabaseConnection)
@@ -537,6 +550,9 @@ namespace Agilent.SAPhysics.AlignData.CalFiles
                 MethodInfo GetCompleteTableTemp = typeof(StringValueCalFile).GetMethod("GetEntireTable", BindingFlags.Instance | BindingFlags.NonPublic);
                 m_GetEntireTableGenericMethod = GetCompleteTableTemp.MakeGenericMethod(new Type[] { m_GenCalTableType });
 
+                MethodInfo BlankTemp = typeof(StringValueCalFile).GetMethod("Blank", BindingFlags.Instance | BindingFlags.NonPublic);
+                m_BlankGenericMethod = BlankTemp.MakeGenericMethod(new Type[] { m_GenCalTableType });
+
                 m_Initialized = true;
             }
         }
@@ -572,8 +588,13 @@ namespace Agilent.SAPhysics.AlignData.CalFiles
                 m_ModuleBuilder = m_AssemblyBuilder.DefineDynamicModule(asmName);
             }
 
-            //Create new class
-            TypeBuilder typeBuilder = m_ModuleBuilder.DefineType(tableName, TypeAttributes.Public);
+            //Create new class, once for each table and value column
+            string typeName = tableName + "/" + m_CurrentValueColumn;
+            if (m_BuiltTypes.ContainsKey(typeName))
+            {
+                return m_BuiltTypes[typeName];
+            }
+            TypeBuilder typeBuilder = m_ModuleBuilder.DefineType(typeName, TypeAttributes.Public);
             typeBuilder.AddInterfaceImplementation(typeof(IStringValueCalTable));
 
             PropertyBuilder indexPropertyBuilder = BuildFieldAndProperty(typeBuilder, "Index", typeof(Int32));
@@ -614,7 +635,8 @@ namespace Agilent.SAPhysics.AlignData.CalFiles
 
             valuePropertyBuilder.SetCustomAttribute(valueAttributeBuilder);
 
-            return typeBuilder.CreateType(); ;
+            m_BuiltTypes[typeName] = typeBuilder.CreateType();
+            return m_BuiltTypes[typeName];
         }
         private PropertyBuilder BuildFieldAndProperty(TypeBuilder tb, string name, Type fieldType)
         {
