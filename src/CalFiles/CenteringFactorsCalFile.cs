@@ -215,6 +215,8 @@ namespace Agilent.SAPhysics.AlignData.CalFiles
                     // single method.
                     m_CopyGenericMethod = typeof(CenteringFactorsCalFile).GetMethod("Copy", BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.Public, null, new Type[] { typeof(SqlConnection) }, null).MakeGenericMethod(new Type[] { this.m_GenCalTableType });
 
+                    m_BlankGenericMethod = typeof(CenteringFactorsCalFile).GetMethod("Blank", BindingFlags.NonPublic | BindingFlags.Instance).MakeGenericMethod(new Type[] { this.m_GenCalTableType });
+
                     m_Initialized = true;
                 
                 }
@@ -442,6 +444,18 @@ namespace Agilent.SAPhysics.AlignData.CalFiles
                 }
 
                 m_pendingAdds.Clear();
+            }
+        }
+        /// <summary>
+        /// Queues the deletion of every row; Blank submits it.
+        /// </summary>
+        private void Blank<T>()
+            where T : class, ICenteringFactorsCalTable, new()
+        {
+            lock (m_DatabaseConnection)
+            {
+                Table<T> table = m_dataBase.GetTable<T>();
+                table.DeleteAllOnSubmit(table.Select(calFile => calFile).ToList());
             }
         }
         private void Copy<T>(SqlConnection fromDb)

@@ -163,6 +163,7 @@ namespace Agilent.SAPhysics.AlignData.CalFiles
                 this.m_NotifyAllGenericMethod = typeof(SourceSelfTestCalFile).GetMethod("NotifyAll", System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).MakeGenericMethod(m_GenCalTableType);
                 // The parameter list picks the overload taking a single SqlConnection.
                 m_CopyGenericMethod = typeof(SourceSelfTestCalFile).GetMethod("Copy", System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance, null, new Type[] { typeof(System.Data.SqlClient.SqlConnection) }, null).MakeGenericMethod(m_GenCalTableType);
+                this.m_BlankGenericMethod = typeof(SourceSelfTestCalFile).GetMethod("Blank", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).MakeGenericMethod(m_GenCalTableType);
                     
                 this.m_Initialized = true;                
             }
@@ -353,6 +354,18 @@ namespace Agilent.SAPhysics.AlignData.CalFiles
                         dataTable.InsertOnSubmit(newLinqRow);
                     }
                     m_pendingAdds.Clear();
+                }
+        }
+
+        /// <summary>
+        /// Queues the deletion of every row; Blank submits it.
+        /// </summary>
+        private void Blank<T>() where T : class, ISourceSelfTestCalTable, new()
+        {
+                lock (m_DatabaseConnection)
+                {
+                    Table<T> linqTable = m_dataBase.GetTable<T>();
+                    linqTable.DeleteAllOnSubmit(linqTable.Select(calFile => calFile).ToList());
                 }
         }
 

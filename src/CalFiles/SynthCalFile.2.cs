@@ -468,6 +468,9 @@ namespace Agilent.SAPhysics.AlignData.CalFiles
 					BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.Instance,
 					null, new Type[] { typeof(SqlConnection) }, null
 					).MakeGenericMethod(m_GenCalTableType);
+				m_BlankGenericMethod = typeof(SynthCalFile).GetMethod("Blank",
+					BindingFlags.NonPublic | BindingFlags.Instance
+					).MakeGenericMethod(m_GenCalTableType);
 				m_Initialized = true;
 			}
 		}
@@ -667,6 +670,20 @@ namespace Agilent.SAPhysics.AlignData.CalFiles
 				// The queue is emptied as soon as inserts are scheduled; if the later submit
 				// fails, the queued rows are not kept here.
 				m_pendingAdds.Clear();
+			}
+		}
+
+		/// <summary>
+		/// Queues the deletion of every row; Blank submits it.
+		/// </summary>
+		/// <typeparam name="T"></typeparam>
+		private void Blank<T>()
+			where T : class, ISynthCalTable, new()
+		{
+			lock (m_DatabaseConnection)
+			{
+				System.Data.Linq.Table<T> tabl = m_dataBase.GetTable<T>();
+				tabl.DeleteAllOnSubmit((from calFile in tabl select calFile).ToList());
 			}
 		}
 
