@@ -810,6 +810,18 @@ namespace Agilent.SAPhysics.AlignData.CalFiles
 		}
 
 		/// <summary>
+		/// Queues the deletion of every row; Blank submits it.
+		/// </summary>
+		private void Blank<T>() where T : class, IHwCapabilitiesCalTable, new()
+		{
+			lock (m_DatabaseConnection)
+			{
+				var calFile = m_dataBase.GetTable<T>();
+				calFile.DeleteAllOnSubmit((from __calfile in calFile select __calfile).ToList());
+			}
+		}
+
+		/// <summary>
 		/// Replaces this table's contents with the same-named table from another database. The
 		/// existing rows are deleted and submitted first, so the bulk copy does not collide on the
 		/// Index primary key. Both connections are locked, the destination first.
@@ -1045,6 +1057,8 @@ namespace Agilent.SAPhysics.AlignData.CalFiles
 				m_GetIndicesGenericMethod = GetIndicesMethod.MakeGenericMethod(new Type[] { m_GenCalTableType });
 				var GetInternalTableMethod = typeof(HwCapabilitiesCalFile).GetMethod("GetInternalTable", BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.Public);
 				m_GetInternalTableGenericMethod = GetInternalTableMethod.MakeGenericMethod(new Type[] { m_GenCalTableType });
+				var BlankMethod = typeof(HwCapabilitiesCalFile).GetMethod("Blank", BindingFlags.Instance | BindingFlags.NonPublic);
+				m_BlankGenericMethod = BlankMethod.MakeGenericMethod(new Type[] { m_GenCalTableType });
 				// Set last, so a failure in any step above leaves the instance uninitialized and
 				// the next call retries the whole setup.
 				m_Initialized = true;

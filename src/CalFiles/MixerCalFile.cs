@@ -715,6 +715,18 @@ namespace Agilent.SAPhysics.AlignData.CalFiles
 
 
         /// <summary>
+        /// Queues the deletion of every row; Blank submits it.
+        /// </summary>
+        void Blank<T>() where T : class, IMixerCalTable, new()
+        {
+            lock (m_DatabaseConnection)
+            {
+                Table<T> genericTable = m_dataBase.GetTable<T>();
+                genericTable.DeleteAllOnSubmit((from calFile in genericTable select calFile).ToList());
+            }
+        }
+
+        /// <summary>
         /// Replaces this table's contents with the table of the same name in fromDb. The local rows
         /// are deleted and submitted first, then the source rows are bulk copied. Locks are taken
         /// in the order local connection, then fromDb.
@@ -916,6 +928,9 @@ namespace Agilent.SAPhysics.AlignData.CalFiles
 
                 MethodInfo GetInternalTable = typeof(MixerCalFile).GetMethod("GetInternalTable", BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.Instance);
                 m_GetInternalTableGenericMethod = GetInternalTable.MakeGenericMethod(m_GenCalTableType);
+
+                MethodInfo Blank = typeof(MixerCalFile).GetMethod("Blank", BindingFlags.NonPublic | BindingFlags.Instance);
+                m_BlankGenericMethod = Blank.MakeGenericMethod(m_GenCalTableType);
 
                 m_Initialized = true;
             }
