@@ -176,6 +176,7 @@ namespace Agilent.SAPhysics.AlignData.CalFiles
                 m_CopyGenericMethod = typeof(DDSLOSpurDataCalFile).GetMethod("Copy", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.Instance, null, new Type[] { typeof(SqlConnection) }, null);
                 m_NotifyAllGenericMethod = typeof(DDSLOSpurDataCalFile).GetMethod("NotifyAll", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.Instance);
                 m_GetInternalTableGenericMethod = typeof(DDSLOSpurDataCalFile).GetMethod("GetInternalTable", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.Instance);
+                m_BlankGenericMethod = typeof(DDSLOSpurDataCalFile).GetMethod("Blank", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).MakeGenericMethod(m_GenCalTableType);
 
                 this.m_Initialized = true;
             }
@@ -330,6 +331,18 @@ namespace Agilent.SAPhysics.AlignData.CalFiles
                     calTbl.InsertOnSubmit(addToDb);
                 }
                 m_pendingAdds.Clear();
+            }
+        }
+
+        /// <summary>
+        /// Queues the deletion of every row; Blank submits it.
+        /// </summary>
+        private void Blank<T>() where T : DDSStandardSpurDataCalTable
+        {
+            lock (this.m_DatabaseConnection)
+            {
+                System.Data.Linq.Table<T> calTbl = m_dataBase.GetTable<T>();
+                calTbl.DeleteAllOnSubmit((from calFile in calTbl select calFile).ToList());
             }
         }
 

@@ -175,6 +175,7 @@ namespace Agilent.SAPhysics.AlignData.CalFiles
                 m_CopyGenericMethod = typeof(DoublyFlatnessCalFile).GetMethod("Copy", BindingFlags.Public | BindingFlags.Instance | BindingFlags.NonPublic, null, CallingConventions.Any, new[] { typeof(SqlConnection) }, null);
                 m_NotifyAllGenericMethod = typeof(DoublyFlatnessCalFile).GetMethod("NotifyAll", BindingFlags.Public | BindingFlags.Instance | BindingFlags.NonPublic);
                 m_GetInternalTableGenericMethod = typeof(DoublyFlatnessCalFile).GetMethod("GetInternalTable", BindingFlags.Public | BindingFlags.Instance | BindingFlags.NonPublic);
+                m_BlankGenericMethod = typeof(DoublyFlatnessCalFile).GetMethod("Blank", BindingFlags.Instance | BindingFlags.NonPublic).MakeGenericMethod(m_GenCalTableType);
 
                 m_Initialized = true;
             }
@@ -493,6 +494,18 @@ namespace Agilent.SAPhysics.AlignData.CalFiles
                 }
 
                 this.m_pendingAdds.Clear();
+            }
+        }
+
+        /// <summary>
+        /// Queues the deletion of every row; Blank submits it.
+        /// </summary>
+        private void Blank<T>() where T : DoublyFlatnessCalTable
+        {
+            lock (this.m_DatabaseConnection)
+            {
+                var table = this.m_dataBase.GetTable<T>();
+                table.DeleteAllOnSubmit(table.Select(calFile => calFile).ToList());
             }
         }
 

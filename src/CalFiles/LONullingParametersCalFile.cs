@@ -8,6 +8,7 @@ using System.Data.Linq.Mapping;
 using System.Data.SqlClient;
 using System.Diagnostics;
 using System.Diagnostics.CodeAnalysis;
+using System.Linq.Expressions;
 using System.Reflection;
 
 namespace Agilent.SAPhysics.AlignData.CalFiles
@@ -81,18 +82,19 @@ namespace Agilent.SAPhysics.AlignData.CalFiles
             set
             {
                 ExtendedRow potentiallyMatchingRow;
+                CompileQueries();
                 var query = m_ExtendedRowQuery.Invoke( m_dataBase, ifPath );
                 try
                 {
                     // Single makes the IF path lookup fail when zero or several rows match; the
-                    // catch then queries again only to choose the message.
+                    // catch then runs the query again only to choose the message.
                     potentiallyMatchingRow = query.Single();
                 }
                 catch( InvalidOperationException e )
                 {
                     const string errorMsgFragment = " in the cal file";
 
-                    string errorMsg = query.Any()
+                    string errorMsg = m_ExtendedRowQuery.Invoke( m_dataBase, ifPath ).Any()
                         ? "Lookup was not unique"
                         : "Lookup was not found";
 
@@ -183,6 +185,7 @@ namespace Agilent.SAPhysics.AlignData.CalFiles
 				m_GetInternalTableGenericMethod = thisType.GetMethod( "GetInternalTable", bindingFlags );
 				m_NotifyAllGenericMethod = thisType.GetMethod( "NotifyAll", bindingFlags );
 				m_CopyGenericMethod = thisType.GetMethod( "Copy", bindingFlags, null, new[] { typeof( SqlConnection ) }, null );
+				m_BlankGenericMethod = thisType.GetMethod( "Blank", BindingFlags.Instance | BindingFlags.NonPublic ).MakeGenericMethod( m_GenCalTableType );
 
 				m_Initialized = true;
 			}
@@ -269,16 +272,14 @@ namespace Agilent.SAPhysics.AlignData.CalFiles
 		{
 			bool found = false;
 
-			// This uses the compiled query without compiling it first, so SetRow relies on an
-			// earlier read or Initialize path having built it; after Update or Copy reset the
-			// queries it is null until then.
-			var query = (Func<DataContext, int, IQueryable<ExtendedRow>>)m_compiledGetValueQuery;
+			var query = GetCompiledQuery();
 			lock( m_DatabaseConnection )
 			{
-				var row = query( m_dataBase, index );
-				if( row.Any() )
+				// A compiled query's result can be enumerated only once.
+				var row = query( m_dataBase, index ).FirstOrDefault();
+				if( row != null )
 				{
-					valueRow.UpdateRow( row.First(), m_dataBase );
+					valueRow.UpdateRow( row, m_dataBase );
 					found = true;
 				}
 			}
@@ -318,7 +319,7 @@ namespace Agilent.SAPhysics.AlignData.CalFiles
 				var table = m_dataBase.GetTable<ExtendedRow>();
 				foreach( var pendingAdd in m_pendingAdds )
 				{
-					var row = new ExtendedRow();
+					var row = new ExtendedRow { IFPath = (IFPath)pendingAdd.Key };
 					pendingAdd.Value.UpdateRow( row, m_dataBase );
 					table.InsertOnSubmit( row );
 				}
@@ -361,6 +362,18 @@ namespace Agilent.SAPhysics.AlignData.CalFiles
 			}
 		}
 		
+		// Empties the tables as Copy does; Blank submits the deletes. T is the extended row type.
+		private void Blank<T>() where T : class
+		{
+			lock( m_DatabaseConnection )
+			{
+				this.ClearTable<T>();
+				this.ClearTable<LegacyRow>();
+				this.ClearTable<AlignFrequenciesRow>();
+				this.ClearTable<AlignEAttensRow>();
+			}
+		}
+
 		private void ClearTable<T>() where T : class
 		{
 			var table = m_dataBase.GetTable<T>();
@@ -828,9 +841,13 @@ namespace Agilent.SAPhysics.AlignData.CalFiles
 						continue;
 					}
 
-					// Target can still be null if the object was collected after the prune; Empty
-					// sets are skipped only through RowFound, so RefreshAll on a null or empty
-					// target would throw.
+					// Target can still be null if the object was collected after the prune, and an
+					// Empty set has no row to update or refresh.
+					if( target == null || !target.RowFound )
+					{
+						continue;
+					}
+
 					action( target );
 				}
 			}
@@ -908,6 +925,10 @@ namespace Agilent.SAPhysics.AlignData.CalFiles
 					return;
 				}
 
+				// The row is taken from db when it is stored there, since the set may have been read
+				// through a context that Update or Copy has since replaced.
+				this.m_Row = db.GetTable<ExtendedRow>().FirstOrDefault( row => row.IFPath == this.m_Row.IFPath ) ?? this.m_Row;
+
 				var legacyLONullingAlignParamsTable = db.GetTable<LegacyRow>();
 				// Single throws when the legacy table has no row with Index 2 or has more than
 				// one, so a set with a row cannot be written back without exactly one such entry.
@@ -927,17 +948,30 @@ namespace Agilent.SAPhysics.AlignData.CalFiles
 				this.m_Row.IFBW = this.AlignIFBW;
 				this.m_Row.AcquisitionTime = this.AcquisitionTime;
 				this.m_Row.IFAttenuation = this.IFAttenuation;
+				this.m_Row.NullOffset = this.NullOffset;
+				int eAttenIndex = NextIndex<AlignEAttensRow>( db, x => x.Index );
+				int frequencyIndex = NextIndex<AlignFrequenciesRow>( db, x => x.Index );
 				UpdateCollection( db, this.m_Row.AlignEAttens, this.AlignEAttens, x => x.EAtten, value =>
 					new AlignEAttensRow {
+						Index = eAttenIndex++,
 						EAtten = value,
 						IFPath = this.m_Row.IFPath
 					} );
 				UpdateCollection( db, this.m_Row.AlignFrequencies, this.AlignFrequencies, x => x.Frequency, value =>
 					new AlignFrequenciesRow {
+						Index = frequencyIndex++,
 						Frequency = value,
 						IFPath = this.m_Row.IFPath
 					} );
             }
+
+			// The next free Index of a table, past its stored rows and the rows queued for insert.
+			private static int NextIndex<TRow>( DataContext db, Expression<Func<TRow, int?>> index ) where TRow : class
+			{
+				int stored = db.GetTable<TRow>().Max( index ) ?? 0;
+				int queued = db.GetChangeSet().Inserts.OfType<TRow>().Max( index.Compile() ) ?? 0;
+				return Math.Max( stored, queued ) + 1;
+			}
 
 			private static void UpdateCollection<TRow, TData>( DataContext db, EntitySet<TRow> collection, IEnumerable<TData> update, Func<TRow, TData> get, Func<TData, TRow> constructor ) where TRow : class
 			{
@@ -954,6 +988,9 @@ namespace Agilent.SAPhysics.AlignData.CalFiles
 				if( rowsToAdd.Any() )
 				{
 					db.GetTable<TRow>().InsertAllOnSubmit( rowsToAdd );
+					// Kept in the collection too, so updating the same set again before the
+					// submit (SetRow, then Update) does not queue the rows a second time.
+					collection.AddRange( rowsToAdd );
 				}
 
 				if( rowsToDelete.Any() )
