@@ -7,7 +7,7 @@ using System.Reflection;
 using System.Diagnostics;
 using System.Data;
 using System.Threading;
-using System.Data.EntityClient;
+using System.Data.Entity.Core.EntityClient;
 
 
 namespace Agilent.SAPhysics.AlignData.CalFiles
@@ -852,6 +852,19 @@ namespace Agilent.SAPhysics.AlignData.CalFiles
         }
 
         /// <summary>
+        /// Empties the cal file's tables. An EF cal file saves through its own context, so there
+        /// is no LINQ to SQL submit after it.
+        /// </summary>
+        public override void Blank()
+        {
+            lock (m_Lock)
+            {
+                Initialize();
+                m_BlankGenericMethod.Invoke(this, new object[0]);
+            }
+        }
+
+        /// <summary>
         /// A SafeSubmit function for EF entity models
         /// </summary>
         /// <param name="context"></param>
@@ -867,12 +880,12 @@ namespace Agilent.SAPhysics.AlignData.CalFiles
                     // Returns the count of saved entries, which is not used here.
                     Int32 submittedNum = context.SaveChanges();
                 }
-                catch (System.Data.OptimisticConcurrencyException)
+                catch (System.Data.Entity.Core.OptimisticConcurrencyException)
                 {
                     // On an optimistic concurrency failure only updatingObject is refreshed with
                     // ClientWins, and the save is tried exactly once more. A second conflict, or a
                     // conflict on another entity, propagates to the caller.
-                    context.Refresh(System.Data.Objects.RefreshMode.ClientWins, updatingObject);
+                    context.Refresh(System.Data.Entity.Core.Objects.RefreshMode.ClientWins, updatingObject);
                     Int32 submittedNum = context.SaveChanges();
                 }
             }

@@ -2,8 +2,8 @@ using System;
 using System.Data.Linq;
 using System.Data.Linq.Mapping;
 using System.Data.SqlClient;
-using System.Data.EntityClient;
-using System.Data.Objects;
+using System.Data.Entity.Core.EntityClient;
+using System.Data.Entity.Core.Objects;
 
 namespace Agilent.SAPhysics.AlignData.CalFiles
 {

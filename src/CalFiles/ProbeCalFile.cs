@@ -1,8 +1,9 @@
 using System;
 using System.Collections.Generic;
 using System.Data;
-using System.Data.Objects;
-using System.Data.EntityClient;
+using System.Data.Entity;
+using System.Data.Entity.Core.Objects;
+using System.Data.Entity.Core.EntityClient;
 using System.Linq;
 using System.Linq.Expressions;
 using System.Reflection;

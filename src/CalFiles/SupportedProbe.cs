@@ -11,7 +11,7 @@ namespace Agilent.SAPhysics.AlignData.CalFiles
 {
     using System;
     using System.ComponentModel;
-    using System.Data.Objects.DataClasses;
+    using System.Data.Entity.Core.Objects.DataClasses;
     using System.Linq;
     using System.Runtime.Serialization;
     

@@ -1,6 +1,7 @@
-using System.Data.EntityClient;
+using System.Data.Entity.Core.EntityClient;
 using System.Data.Linq.Mapping;
-using System.Data.Objects;
+using System.Data.Entity;
+using System.Data.Entity.Core.Objects;
 using System.Data.SqlClient;
 using System.Linq;
 using System.Reflection;
@@ -259,6 +260,7 @@ namespace Agilent.SAPhysics.AlignData.CalFiles
                 m_NotifyAllGenericMethod = typeof(TailDataCalFile).GetMethod("NotifyListeners", BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.Instance);
                 m_AddNewIndexesGenericMethod = typeof(TailDataCalFile).GetMethod("AddIndices", BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.Instance);
                 m_CopyGenericMethod = typeof(TailDataCalFile).GetMethod("CopyFromDb", BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.Instance);
+                m_BlankGenericMethod = typeof(TailDataCalFile).GetMethod("DefaultFile", BindingFlags.Public | BindingFlags.Instance);
                 
                 m_Initialized = true;
             }
@@ -361,9 +363,9 @@ namespace Agilent.SAPhysics.AlignData.CalFiles
         }
 
         /// <summary>
-        /// This replaces the whole local table with the rows from fromDb. Local rows are deleted
-        /// and saved first, then the source table of the same name is bulk copied in, and the
-        /// context is rebuilt.
+        /// This replaces the whole local tables with the rows from fromDb. Local rows are deleted
+        /// and saved first, then the source tables of the same names (the FileName table and its
+        /// values) are bulk copied in, and the context is rebuilt.
         /// </summary>
         private void CopyFromDb(SqlConnection fromDb)
         {
@@ -385,25 +387,28 @@ namespace Agilent.SAPhysics.AlignData.CalFiles
                     // with rows still pending deletion.
                     m_Context.SaveChanges();
 
-                    SqlCommand selectCommand = new SqlCommand("SELECT * FROM " + FileName, fromDb);
-                    SqlDataReader reader = selectCommand.ExecuteReader();
-
-                    using (SqlBulkCopy copy = new SqlBulkCopy(m_DatabaseConnection))
+                    foreach (string table in new[] { FileName, "TailDataValues" })
                     {
-                        try
+                        SqlCommand selectCommand = new SqlCommand("SELECT * FROM " + table, fromDb);
+                        SqlDataReader reader = selectCommand.ExecuteReader();
+
+                        using (SqlBulkCopy copy = new SqlBulkCopy(m_DatabaseConnection))
                         {
-                            copy.DestinationTableName = FileName;
-                            copy.WriteToServer(reader);
-                        }
-                        catch (Exception e)
-                        {
-                            // Only the message text is kept. The original exception is not
-                            // attached.
-                            throw new Exception("Error in Copy" + Environment.NewLine + e.Message);
-                        }
-                        finally
-                        {
-                            reader.Close();
+                            try
+                            {
+                                copy.DestinationTableName = table;
+                                copy.WriteToServer(reader);
+                            }
+                            catch (Exception e)
+                            {
+                                // Only the message text is kept. The original exception is not
+                                // attached.
+                                throw new Exception("Error in Copy" + Environment.NewLine + e.Message);
+                            }
+                            finally
+                            {
+                                reader.Close();
+                            }
                         }
                     }
 

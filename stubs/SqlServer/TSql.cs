@@ -1,6 +1,7 @@
 // Stand-in for SQL Server: splits T-SQL batches into statements and rewrites what SQLite doesn't
 // take, by the fewest rules (TOP, CONVERT, N'' literals, dbo. prefixes, scope_identity(),
-// @@ROWCOUNT, @@TRANCOUNT, @@SERVERNAME, INSERT without INTO, (max), IDENTITY, OBJECT_ID).
+// @@ROWCOUNT, @@TRANCOUNT, @@SERVERNAME, INSERT without INTO, DELETE without FROM, (max), IDENTITY,
+// OBJECT_ID).
 // See TdsServer.cs.
 using System;
 using System.Collections.Generic;
@@ -346,10 +347,10 @@ namespace SqlServerStandIn
                     }
                     output.Add(new Token(Kind.Word, "@__servername"));
                 }
-                else if (token.Is("INSERT") && next >= 0 && !tokens[next].Is("INTO"))
+                else if ((token.Is("INSERT") && next >= 0 && !tokens[next].Is("INTO")) || (token.Is("DELETE") && next >= 0 && !tokens[next].Is("FROM")))
                 {
                     output.Add(token);
-                    output.Add(new Token(Kind.Space, " INTO"));
+                    output.Add(new Token(Kind.Space, token.Is("INSERT") ? " INTO" : " FROM"));
                 }
                 else if (token.Is("max") && i > 0 && tokens[i - 1].IsSymbol("("))
                 {

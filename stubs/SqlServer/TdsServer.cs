@@ -104,11 +104,12 @@ namespace SqlServerStandIn
 
         internal SqliteConnection OpenDatabase(string name)
         {
-            var connection = new SqliteConnection("Data Source=" + Path.Combine(m_DataFolder, name + ".db"));
+            // Opening sets the journal mode; WAL lets sessions on one database read while another writes.
+            var connection = new SqliteConnection("Data Source=" + Path.Combine(m_DataFolder, name + ".db") + ";Journal Mode=WAL");
             connection.Open();
             using (var command = connection.CreateCommand())
             {
-                command.CommandText = "PRAGMA journal_mode=WAL; PRAGMA busy_timeout=10000;";
+                command.CommandText = "PRAGMA busy_timeout=10000;";
                 command.ExecuteNonQuery();
             }
             return connection;

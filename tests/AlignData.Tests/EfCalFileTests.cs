@@ -1,0 +1,143 @@
+using System;
+using System.Collections.Generic;
+using System.Data.Entity.Core.EntityClient;
+using System.Data.SqlClient;
+using System.IO;
+using System.Linq;
+using Agilent.SAPhysics.AlignData;
+using Agilent.SAPhysics.AlignData.CalFiles;
+using Xunit;
+
+namespace AlignData.Tests
+{
+    [Collection("StandIn")]
+    public class TailDataCalFileTests
+    {
+        readonly StandIn m_StandIn;
+
+        public TailDataCalFileTests(StandIn standIn)
+        {
+            m_StandIn = standIn;
+        }
+
+        /// <summary>
+        /// A new database with the schema that ships with the library; the EF store connection
+        /// string points at it.
+        /// </summary>
+        public static SqlConnection EfDatabase(StandIn standIn, params string[] statements)
+        {
+            string schema = File.ReadAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "CalFiles", "AlignDataEf.sql"));
+            SqlConnection connection = standIn.NewDatabase(new[] { schema }.Concat(statements).ToArray());
+            AlignDataFactory.Instance.ConnectionString = standIn.ConnectionString(connection.Database);
+            return connection;
+        }
+
+        static TailDataCalFile Cal(SqlConnection connection)
+        {
+            return new TailDataCalFile { FileName = "TailData", DatabaseConnection = connection };
+        }
+
+        static readonly TailDataParameters Low = new TailDataParameters(false, 10, true, false, 20, false);
+        static readonly TailDataParameters High = new TailDataParameters(true, 0, false, true, 0, true);
+
+        [Fact]
+        public void ValuesAreSetUpdatedAndReadBack()
+        {
+            using (var connection = EfDatabase(m_StandIn))
+            {
+                var cal = Cal(connection);
+                Assert.True(double.IsNaN(cal.GetValue(Low, 1)));
+                Assert.Null(cal.GetValues(Low));
+                var changes = new List<int>();
+                cal.ItemChanged += (sender, e) => changes.Add(e.ChangedRow.Index);
+                cal.SetTailDataValue(Low, 1, 0.5);
+                cal.SetTailDataValue(Low, 2, 0.1 + 0.2);
+                cal.SetTailDataValue(High, 1, -3);
+                cal.SetTailDataValue(Low, 1, 0.75);
+                Assert.Equal(0.75, cal.GetValue(Low, 1));
+                cal.Update();
+
+                var reread = Cal(connection);
+                Assert.Equal(0.75, reread.GetValue(Low, 1));
+                Assert.Equal(0.1 + 0.2, reread.GetValue(Low, 2));
+                Assert.Equal(-3.0, reread.GetValue(High, 1));
+                Assert.True(double.IsNaN(reread.GetValue(High, 2)));
+                Assert.Equal(new[] { 1, 2 }, reread.GetValues(Low).Select(v => v.Index).OrderBy(i => i));
+                Assert.Equal(new[] { 1, 2, 1, 1 }, changes);
+            }
+        }
+
+        [Fact]
+        public void RefreshDoNotifyCopyFromDefaultFileAndBlank()
+        {
+            using (var master = EfDatabase(m_StandIn))
+            {
+                var source = Cal(master);
+                source.SetTailDataValue(High, 4, 4.5);
+                source.SetTailDataValue(High, 5, 5.5);
+                source.Update();
+                using (var local = EfDatabase(m_StandIn))
+                {
+                    var cal = Cal(local);
+                    cal.SetTailDataValue(Low, 1, 1.0);
+                    cal.Update();
+                    var other = Cal(local);
+                    other.SetTailDataValue(Low, 1, 2.0);
+                    other.Update();
+                    Assert.Equal(1.0, cal.GetValue(Low, 1));
+                    cal.Refresh();
+                    Assert.Equal(2.0, cal.GetValue(Low, 1));
+
+                    int notified = 0;
+                    cal.ItemChanged += (sender, e) => notified++;
+                    cal.DoNotify();
+                    cal.CopyFrom(master);
+                    Assert.Equal(2, notified);
+                    Assert.True(double.IsNaN(cal.GetValue(Low, 1)));
+                    Assert.Equal(5.5, cal.GetValue(High, 5));
+                    Assert.Equal(4.5, Cal(local).GetValue(High, 4));
+
+                    cal.Blank();
+                    Assert.Null(Cal(local).GetValues(High));
+                    AlignDataFactory.Instance.ConnectionString = m_StandIn.ConnectionString(master.Database);
+                    Assert.Equal(5.5, Cal(master).GetValue(High, 5));
+                    source.DefaultFile();
+                    Assert.Null(Cal(master).GetValues(High));
+                }
+            }
+        }
+
+        [Fact]
+        public void TheContextAddsAndReadsAFlatnessWithItsValues()
+        {
+            using (var connection = EfDatabase(m_StandIn))
+            {
+                var flatness = RFFlatness.CreateRFFlatness("Mech", true, false, true, 2, 10, 7);
+                flatness.IFType = "B450Hz";
+                flatness.RFFlatnessValues.Add(new RFFlatnessValue { Index = 0, Value = 0.5, RFFlatness_Id = 7 });
+                flatness.RFFlatnessValues.Add(new RFFlatnessValue { Index = 1, Value = -0.25, RFFlatness_Id = 7 });
+                string store = new EntityConnectionStringBuilder
+                {
+                    Provider = "System.Data.SqlClient",
+                    ProviderConnectionString = AlignDataFactory.Instance.ConnectionString,
+                    Metadata = "res://*/CalFiles.AlignDataEf.csdl|res://*/CalFiles.AlignDataEf.ssdl|res://*/CalFiles.AlignDataEf.msl"
+                }.ToString();
+                using (var context = new AlignDataEntities(store))
+                {
+                    context.AddToRFFlatnesses(flatness);
+                    context.SaveChanges();
+                }
+                Assert.True(flatness.ID > 0);
+
+                using (var context = new AlignDataEntities(store))
+                {
+                    RFFlatness read = context.RFFlatnesses.Single(f => f.Band == 2 && f.Preselector);
+                    Assert.Equal("B450Hz", read.IFType);
+                    Assert.Null(read.FilterPath);
+                    Assert.Equal(new[] { 0.5, -0.25 }, read.RFFlatnessValues.OrderBy(v => v.Index).Select(v => v.Value));
+                    Assert.All(read.RFFlatnessValues, v => Assert.Equal(read.ID, v.ParentID));
+                }
+            }
+        }
+    }
+}
