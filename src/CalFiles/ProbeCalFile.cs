@@ -67,6 +67,7 @@ namespace Agilent.SAPhysics.AlignData.CalFiles
         /// </summary>
         public List<int> GetCoefficientIndices(ProbeParameters parameters)
         {
+            Initialize();
             List<int> coeffsIndex = null;
             ProbeRow probeRow;
             if (QueryProbes(parameters, out probeRow))
@@ -84,6 +85,7 @@ namespace Agilent.SAPhysics.AlignData.CalFiles
 		{
 			lock(m_Lock)
 			{
+				Initialize();
 				if(m_NoDirectAccess)
 					return false;
 				ProbeRow probeRow;
@@ -121,6 +123,7 @@ namespace Agilent.SAPhysics.AlignData.CalFiles
 		{
 			lock(m_Lock)
 			{
+				Initialize();
 				if (m_NoDirectAccess)
 					return double.NaN;
 				double coeffsValue = double.NaN;		//Will return this if value not found.
@@ -144,6 +147,7 @@ namespace Agilent.SAPhysics.AlignData.CalFiles
 		{
 			lock (m_Lock)
 			{
+				Initialize();
 				ProbeRow[] probeRow;
 				QueryProbes(parameters, out probeRow);
 
@@ -158,6 +162,7 @@ namespace Agilent.SAPhysics.AlignData.CalFiles
 		{
 			lock (m_Lock)
 			{
+				Initialize();
 				ProbeRow[] returnValue = null;
   				lock (m_DatabaseConnection)
  				{
@@ -559,8 +564,11 @@ namespace Agilent.SAPhysics.AlignData.CalFiles
 					return;
 				Initialize();
 
-				// Each row is saved through its own short-lived context, one row at a time.
-				foreach(ProbeRow row in m_Context.ProbeRows)
+				// Each row is saved through its own short-lived context, one row at a time. The rows,
+				// those only added to m_Context included, are listed before the first write.
+				var rows = m_Context.ProbeRows.ToList();
+				rows.AddRange(m_Context.ObjectStateManager.GetObjectStateEntries(EntityState.Added).Select(x => x.Entity).OfType<ProbeRow>());
+				foreach(ProbeRow row in rows)
 				{
 					writeProbesDataToDisk(row);
 				}
@@ -598,6 +606,7 @@ namespace Agilent.SAPhysics.AlignData.CalFiles
 				m_NotifyAllGenericMethod = typeof(ProbeCalFile).GetMethod("NotifyListeners", BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.Instance);
 				m_AddNewIndexesGenericMethod = typeof(ProbeCalFile).GetMethod("AddIndices", BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.Instance);
 				m_CopyGenericMethod = typeof(ProbeCalFile).GetMethod("CopyFromDb", BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.Instance);
+				m_BlankGenericMethod = typeof(ProbeCalFile).GetMethod("DeleteRows", BindingFlags.NonPublic | BindingFlags.Instance);
 				m_Initialized = true;
 			}
 		}
@@ -671,21 +680,7 @@ namespace Agilent.SAPhysics.AlignData.CalFiles
 			{
 				lock(fromDb)
 				{
-                    if (FileName == "SupportedProbes")
-                    {
-                        (from d in m_Context.SupportedProbes select d).ToList().ForEach(row => { m_Context.DeleteObject(row); });
-                    }
-                    else if (FileName == "Probes" || FileName == "ProbeCorrectionFilterCoeffsValue")
-                    {
-                        (from d in m_Context.ProbeRows select d).ToList().ForEach(row =>
-                        {
-                            // Coefficient rows are deleted before their parent row.
-                            m_Context.DeleteObject(row.ProbeCorrectionFilterCoeffsValues);
-                            m_Context.DeleteObject(row);
-                        });
-                    }
-
-                    m_Context.SaveChanges();
+					DeleteRows();
 
 					var cmd = new SqlCommand(String.Format("SELECT * FROM {0}", new SqlCommandBuilder().QuoteIdentifier(FileName)), fromDb);
 					var reader = cmd.ExecuteReader();
@@ -716,6 +711,32 @@ namespace Agilent.SAPhysics.AlignData.CalFiles
 		}
 
 		/// <summary>
+		/// Deletes the rows of the FileName table and saves; for the probe and coefficient tables,
+		/// every probe row with its coefficients. Blank runs it through reflection.
+		/// </summary>
+		private void DeleteRows()
+		{
+			lock(m_DatabaseConnection)
+			{
+				if (FileName == "SupportedProbes")
+				{
+					(from d in m_Context.SupportedProbes select d).ToList().ForEach(row => { m_Context.DeleteObject(row); });
+				}
+				else if (FileName == "Probes" || FileName == "ProbeCorrectionFilterCoeffsValues")
+				{
+					(from d in m_Context.ProbeRows select d).ToList().ForEach(row =>
+					{
+						// Coefficient rows are deleted before their parent row.
+						row.ProbeCorrectionFilterCoeffsValues.ToList().ForEach(value => { m_Context.DeleteObject(value); });
+						m_Context.DeleteObject(row);
+					});
+				}
+
+				m_Context.SaveChanges();
+			}
+		}
+
+		/// <summary>
 		/// With direct access off, the existing context and cached query are kept.
 		/// </summary>
 		private void RefreshContext()
@@ -730,8 +751,8 @@ namespace Agilent.SAPhysics.AlignData.CalFiles
 
 		/// <summary>
 		/// Null parameters discard the whole context and the cached query. Otherwise one row is
-		/// reloaded with store values winning, and it is first created in m_Context if no match
-		/// exists.
+		/// reloaded with store values winning; if no match exists it is created in m_Context, to
+		/// be saved by Update.
 		/// </summary>
 		private void RefreshMasterRowFromDb(ProbeParameters parameters)
 		{
@@ -743,9 +764,13 @@ namespace Agilent.SAPhysics.AlignData.CalFiles
 			{
 				ProbeRow row;
 				QueryProbes(parameters, out row, true);
-				lock(m_DatabaseConnection)
+				// A row only added in memory has no store values to reload.
+				if (row.EntityState != EntityState.Added)
 				{
-					m_Context.Refresh(RefreshMode.StoreWins, row);
+					lock(m_DatabaseConnection)
+					{
+						m_Context.Refresh(RefreshMode.StoreWins, row);
+					}
 				}
 			}
 		}

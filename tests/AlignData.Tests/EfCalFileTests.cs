@@ -141,3 +141,133 @@ namespace AlignData.Tests
         }
     }
 }
+
+namespace AlignData.Tests
+{
+    [Collection("StandIn")]
+    public class ProbeCalFileTests
+    {
+        const string Supported = "INSERT INTO [SupportedProbes] ([ProbeID], [ProbeModel], [Attenuation], [Coupling], [Differential], [Impedance], [OffsetSlope], [Calibrated], [Description]) "
+            + "VALUES (7, 'N2795A', 10, 'DC', 1, 1e6, 0.5, 0, 'Active probe')";
+
+        readonly StandIn m_StandIn;
+
+        public ProbeCalFileTests(StandIn standIn)
+        {
+            m_StandIn = standIn;
+        }
+
+        static ProbeCalFile Cal(SqlConnection connection, string fileName = "Probes")
+        {
+            return new ProbeCalFile { FileName = fileName, DatabaseConnection = connection };
+        }
+
+        [Fact]
+        public void UserProbeInfoSeedsARowThatUpdateSaves()
+        {
+            using (var connection = TailDataCalFileTests.EfDatabase(m_StandIn, Supported))
+            {
+                ProbeParameters key = ProbeCalFile.BuildProbeKeyParameters(7, "N2795A", "SN1", 1);
+                var cal = Cal(connection);
+                Assert.True(double.IsNaN(cal.GetCoefficientValue(key, 0)));
+                Assert.Null(cal.GetUserProbeInfo(99, "Other", "SN1", 1));
+                Assert.Equal("N2795A", cal.GetUserProbeInfo(7, "N2795A", "SN1", 1).ProbeModel);
+                Assert.Equal(10.0, cal.GetUserProbeAttenuation(key));
+                Assert.Equal(10.0, cal.GetNominalProbeAttenuation(7, "N2795A"));
+                Assert.True(cal.GetUserProbeDifferential(key));
+                Assert.Equal(1e6, cal.GetUserProbeImpedance(key));
+                Assert.Equal(0.5, cal.GetUserProbeOffsetSlope(key));
+                Assert.Equal("Active probe", cal.GetUserProbeDescription(key));
+                Assert.Equal("SN1", cal.GetUserProbeSerialNumber(key));
+                Assert.Equal(0x8000, cal.GetMeasuredProbeOffsetDac(key));
+                cal.SetMeasuredProbeOffsetDac(key, 0x7F00);
+                cal.SetUserProbeCoupling(key, "AC");
+                cal.SetUserProbeCalibrated(key, 1);
+                cal.SetUserProbeAttenuation(key, 9.5);
+                Assert.True(cal.SetCoefficientValue(key, 0, 1.5));
+                cal[key, 1] = 2.5;
+                Assert.Equal(2.5, cal[key, 1]);
+                Assert.Throws<IndexOutOfRangeException>(() => cal[key, 2]);
+                Assert.False(cal.SetCoefficientValue(ProbeCalFile.BuildProbeKeyParameters(7, "N2795A", "SN2", 1), 0, 1.0));
+                cal.Update();
+
+                var reread = Cal(connection);
+                ProbeParameters calKey = ProbeCalFile.BuildCalProbeKeyParameters(7, "N2795A", "SN1", 1, 1e6, 1.0);
+                Assert.Equal(new[] { 0, 1 }, reread.GetCoefficientIndices(calKey));
+                Assert.Equal(1.5, reread[calKey, 0]);
+                Assert.Equal("AC", reread.GetUserProbeCoupling(key));
+                Assert.Equal(0x7F00, reread.GetMeasuredProbeOffsetDac(key));
+                Assert.Equal(1.0, reread.GetUserProbeCalibrated(key));
+                Assert.Equal(9.5, reread.GetUserProbeAttenuation(key));
+                Assert.Null(reread.GetCoefficientIndices(ProbeCalFile.BuildCalProbeKeyParameters(7, "N2795A", "SN1", 1, 1e6, 2.0)));
+            }
+        }
+
+        [Fact]
+        public void WritingARowAddsChangesAndRemovesItsCoefficients()
+        {
+            using (var connection = TailDataCalFileTests.EfDatabase(m_StandIn,
+                "INSERT INTO [Probes] ([UniqueID], [ProbeID], [ProbeModel], [ProbeSerialNumber], [Impedance], [InputPort], [Gain]) VALUES (3, 7, 'N2795A', 'SN1', 50, 1, 1.0)",
+                "INSERT INTO [ProbeCorrectionFilterCoeffsValues] VALUES (3, 0, 1.5), (3, 1, 2.5)"))
+            {
+                ProbeParameters key = ProbeCalFile.BuildProbeKeyParameters(7, "N2795A", "SN1", 1);
+                var cal = Cal(connection);
+                ProbeRow row = cal.GetProbeRows(key).Single();
+                Assert.Equal(new[] { row }, cal.GetProbeRowsForPort(1));
+                Assert.Null(cal.GetProbeRowsForPort(2));
+                row.ProbeCorrectionFilterCoeffsValues.Remove(row.ProbeCorrectionFilterCoeffsValues.Single(c => c.Index == 0));
+                cal[key, 1] = 3.5;
+                cal[key, 2] = 4.5;
+                cal.writeProbesDataToDisk(row);
+
+                var reread = Cal(connection);
+                Assert.Equal(new[] { 1, 2 }, reread.GetCoefficientIndices(key));
+                Assert.Equal(3.5, reread[key, 1]);
+                Assert.Equal(4.5, reread[key, 2]);
+
+                row.Description = "Re-described";
+                cal.writeBasicProbesDataToDisk(row);
+                Assert.Equal("Re-described", Cal(connection).GetUserProbeDescription(key));
+            }
+        }
+
+        [Fact]
+        public void RefreshDoNotifyCopyFromAndBlank()
+        {
+            using (var master = TailDataCalFileTests.EfDatabase(m_StandIn,
+                "INSERT INTO [Probes] ([UniqueID], [ProbeID], [ProbeModel], [ProbeSerialNumber], [Impedance], [InputPort], [Gain]) VALUES (5, 7, 'N2795A', 'SN9', 50, 2, 1.0)",
+                "INSERT INTO [ProbeCorrectionFilterCoeffsValues] VALUES (5, 0, 9.5), (5, 1, 9.75)"))
+            using (var local = TailDataCalFileTests.EfDatabase(m_StandIn,
+                "INSERT INTO [Probes] ([UniqueID], [ProbeID], [ProbeModel], [ProbeSerialNumber], [Impedance], [InputPort], [Gain]) VALUES (5, 7, 'N2795A', 'SN1', 50, 1, 1.0)",
+                "INSERT INTO [ProbeCorrectionFilterCoeffsValues] VALUES (5, 0, 1.0)"))
+            {
+                ProbeParameters key = ProbeCalFile.BuildProbeKeyParameters(7, "N2795A", "SN1", 1);
+                var cal = Cal(local);
+                Assert.Equal(1.0, cal[key, 0]);
+                StandIn.Execute(local, "UPDATE [Probes] SET [Description] = 'stored'");
+                cal.Refresh(key);
+                Assert.Equal("stored", cal.GetUserProbeDescription(key));
+                cal.Refresh(ProbeCalFile.BuildProbeKeyParameters(7, "N2795A", "SN3", 3));
+
+                int notified = 0;
+                cal.ItemChanged += (sender, e) => notified++;
+                cal.Refresh();
+                cal.DoNotify();
+                Assert.Equal(2, notified);
+
+                // The coefficients first, then the probes they belong to.
+                Cal(local, "ProbeCorrectionFilterCoeffsValues").CopyFrom(master);
+                cal.CopyFrom(master);
+                ProbeParameters masterKey = ProbeCalFile.BuildProbeKeyParameters(7, "N2795A", "SN9", 2);
+                var reread = Cal(local);
+                Assert.Equal(new[] { 0, 1 }, reread.GetCoefficientIndices(masterKey));
+                Assert.Equal(9.75, reread[masterKey, 1]);
+                Assert.Null(reread.GetCoefficientIndices(key));
+
+                cal.Blank();
+                Assert.Null(Cal(local).GetProbeRowsForPort(2));
+                Assert.Equal(0, new SqlCommand("SELECT COUNT(*) FROM [ProbeCorrectionFilterCoeffsValues]", local).ExecuteScalar());
+            }
+        }
+    }
+}
