@@ -168,8 +168,8 @@ namespace SqlServerStandIn
                     {
                         break;
                     }
-                    // A pooled connection asks for a reset with its next request.
-                    if ((status & 0x18) != 0 && m_InTransaction)
+                    // A pooled connection asks for a reset (dropping its transaction) with its next request.
+                    if ((status & 0x08) != 0 && m_InTransaction)
                     {
                         Execute("ROLLBACK");
                         m_InTransaction = false;
@@ -178,7 +178,7 @@ namespace SqlServerStandIn
                     switch (type)
                     {
                         case 18:
-                            Send(PreLoginResponse(), 4);
+                            Send(PreLoginResponse(), PacketResult);
                             continue;
                         case 16:
                             Login(message, response);
@@ -390,7 +390,7 @@ namespace SqlServerStandIn
                 }
                 reader.ReadUInt16();
                 var values = new List<KeyValuePair<string, object>>();
-                while (reader.BaseStream.Position < message.Length && reader.PeekChar() != -1 && message[reader.BaseStream.Position] != 0xFF)
+                while (reader.BaseStream.Position < message.Length && message[reader.BaseStream.Position] != 0xFF)
                 {
                     string name = Encoding.Unicode.GetString(reader.ReadBytes(reader.ReadByte() * 2));
                     reader.ReadByte();
