@@ -24,7 +24,7 @@ namespace AlignData.Tests
 
         SqlConnection Database(params string[] rows)
         {
-            return m_StandIn.NewDatabase(new[] { CreateTable("Amplitude") }.Concat(rows.Select(r => "INSERT INTO [Amplitude] VALUES " + r)).ToArray());
+            return m_StandIn.NewTable(CreateTable("Amplitude"), "Amplitude", rows);
         }
 
         static BasicCalFile Cal(SqlConnection connection)

@@ -19,8 +19,7 @@ namespace AlignData.Tests
 
         SqlConnection Database(params string[] rows)
         {
-            return m_StandIn.NewDatabase(new[] { "CREATE TABLE [Steps] ([Index] int NOT NULL PRIMARY KEY, [Value] int NOT NULL)" }
-                .Concat(rows.Select(r => "INSERT INTO [Steps] VALUES " + r)).ToArray());
+            return m_StandIn.NewTable("CREATE TABLE [Steps] ([Index] int NOT NULL PRIMARY KEY, [Value] int NOT NULL)", "Steps", rows);
         }
 
         static IntegerCalFile Cal(SqlConnection connection)
@@ -122,8 +121,7 @@ namespace AlignData.Tests
 
         SqlConnection Database(params string[] rows)
         {
-            return m_StandIn.NewDatabase(new[] { "CREATE TABLE [Sums] ([CalIndex] int NOT NULL PRIMARY KEY, [SerialNumber] varchar(500) NULL, [CheckSum] varchar(500) NULL)" }
-                .Concat(rows.Select(r => "INSERT INTO [Sums] VALUES " + r)).ToArray());
+            return m_StandIn.NewTable("CREATE TABLE [Sums] ([CalIndex] int NOT NULL PRIMARY KEY, [SerialNumber] varchar(500) NULL, [CheckSum] varchar(500) NULL)", "Sums", rows);
         }
 
         static CheckSumCalFile Cal(SqlConnection connection)

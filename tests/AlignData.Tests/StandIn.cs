@@ -1,6 +1,7 @@
 using System;
 using System.Data.SqlClient;
 using System.IO;
+using System.Linq;
 using SqlServerStandIn;
 using Xunit;
 
@@ -39,6 +40,14 @@ namespace AlignData.Tests
                 Execute(connection, statement);
             }
             return connection;
+        }
+
+        /// <summary>
+        /// A new database with the one table that create makes, holding rows such as "(1, 2.5)".
+        /// </summary>
+        public SqlConnection NewTable(string create, string table, params string[] rows)
+        {
+            return NewDatabase(new[] { create }.Concat(rows.Select(row => "INSERT INTO [" + table + "] VALUES " + row)).ToArray());
         }
 
         public static int Execute(SqlConnection connection, string sql)

@@ -19,8 +19,7 @@ namespace AlignData.Tests
 
         SqlConnection Database(params string[] rows)
         {
-            return m_StandIn.NewDatabase(new[] { "CREATE TABLE [Names] ([Key] varchar(500) NOT NULL PRIMARY KEY, [Value] varchar(500) NULL)" }
-                .Concat(rows.Select(r => "INSERT INTO [Names] VALUES " + r)).ToArray());
+            return m_StandIn.NewTable("CREATE TABLE [Names] ([Key] varchar(500) NOT NULL PRIMARY KEY, [Value] varchar(500) NULL)", "Names", rows);
         }
 
         static StringCalFile Cal(SqlConnection connection)
@@ -96,8 +95,7 @@ namespace AlignData.Tests
 
         SqlConnection Database(params string[] rows)
         {
-            return m_StandIn.NewDatabase(new[] { "CREATE TABLE [Labels] ([Index] int NOT NULL PRIMARY KEY, [Value] varchar(500) NULL)" }
-                .Concat(rows.Select(r => "INSERT INTO [Labels] VALUES " + r)).ToArray());
+            return m_StandIn.NewTable("CREATE TABLE [Labels] ([Index] int NOT NULL PRIMARY KEY, [Value] varchar(500) NULL)", "Labels", rows);
         }
 
         static StringValueCalFile Cal(SqlConnection connection)
@@ -165,8 +163,7 @@ namespace AlignData.Tests
 
         SqlConnection Database(params string[] rows)
         {
-            return m_StandIn.NewDatabase(new[] { "CREATE TABLE [Ports] ([Index] varchar(max) NOT NULL PRIMARY KEY, [Value] float NOT NULL)" }
-                .Concat(rows.Select(r => "INSERT INTO [Ports] VALUES " + r)).ToArray());
+            return m_StandIn.NewTable("CREATE TABLE [Ports] ([Index] varchar(max) NOT NULL PRIMARY KEY, [Value] float NOT NULL)", "Ports", rows);
         }
 
         static StringIndexedCalFile Cal(SqlConnection connection)
