@@ -196,15 +196,14 @@ namespace Agilent.SAPhysics.AlignData
         }
 
         /// <summary>
-        /// XOR of every field except FlatnessType. A bool hashes to 1 or 0, so two true flags
-        /// cancel. For example, EAtten and Preamp both true hash the same as both false.
+        /// XOR of the fields that both branches of Equals compare, so objects that Equals calls
+        /// equal hash alike. A bool hashes to 1 or 0, so two true flags cancel.
         /// </summary>
         public override int GetHashCode()
         {
             int retInt =
-                0 ^ EAtten.GetHashCode() ^
+                0 ^
                 Preselector.GetHashCode() ^
-                Preamp.GetHashCode() ^
                 LowBandSwitchOff.GetHashCode() ^
                 PreselectorAbsent.GetHashCode() ^
                 MechAttenBypass.GetHashCode() ^
@@ -212,13 +211,9 @@ namespace Agilent.SAPhysics.AlignData
                 SecondRFInput.GetHashCode() ^
                 RFPreselected.GetHashCode() ^
                 FilterPath.GetHashCode() ^ 
-                EAttenValue.GetHashCode() ^
-                MAttenValue.GetHashCode() ^
                 Band.GetHashCode() ^
                 ACCoupling.GetHashCode() ^ 
                 Port.GetHashCode() ^
-                AutoFeGainMode.GetHashCode() ^
-                AutoFeGain.GetHashCode() ^
                 m_IFType.GetHashCode() ^
                 LowNoisePA.GetHashCode() ^
                 SAtten.GetHashCode() ^
@@ -366,7 +361,7 @@ namespace Agilent.SAPhysics.AlignData
             sB.Append(":AutoFeGain=");
             sB.Append(AutoFeGain.ToString());
 
-            sB.Append("EAtten=");
+            sB.Append(":EAtten=");
             sB.Append(EAtten.ToString());
 
             sB.Append(":EAttenValue=");

@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using System.Data;
 using System.Diagnostics;
 using System.IO;
@@ -26,6 +27,7 @@ namespace AlignData.Tests
             Assert.Equal((UserSweepTypeEnum)5, above.SMixingMode);
             Assert.Equal(100, above.SIFFrequency);
             Assert.Contains(":Band=7", above.ToString());
+            Assert.Contains(":AutoFeGain=0:EAtten=True:", above.ToString());
         }
 
         [Fact]
@@ -46,6 +48,18 @@ namespace AlignData.Tests
             Assert.Equal(a.GetHashCode(), c.GetHashCode());
             c.Band = 2;
             Assert.False(a.MajorEquals(c));
+
+            var manual = new FlatnessParameters { AutoFeGain = 11 };
+            var auto = new FlatnessParameters { AutoFeGainMode = true, EAtten = true, Preamp = true, EAttenValue = 9, MAttenValue = 0 };
+            var keys = new Dictionary<FlatnessParameters, string> { { manual, "manual" }, { auto, "auto" } };
+            foreach (var equal in new[] { new FlatnessParameters(manual) { AutoFeGain = 99 }, new FlatnessParameters { AutoFeGainMode = true } })
+            {
+                var stored = equal.AutoFeGainMode ? auto : manual;
+                Assert.True(stored.Equals(equal));
+                Assert.Equal(stored.GetHashCode(), equal.GetHashCode());
+                Assert.True(keys.TryGetValue(equal, out string found));
+                Assert.Equal(equal.AutoFeGainMode ? "auto" : "manual", found);
+            }
         }
 
         [Fact]
