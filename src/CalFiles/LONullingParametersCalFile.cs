@@ -150,6 +150,7 @@ namespace Agilent.SAPhysics.AlignData.CalFiles
 		public override void Update()
 		{
 			// Force inflated items to persist since the editor may have closed
+			Initialize();
 			ParameterSet.UpdateAll( m_dataBase );
 			base.Update();
 
@@ -800,6 +801,11 @@ namespace Agilent.SAPhysics.AlignData.CalFiles
 		{
             private ExtendedRow m_Row;
 
+			// The database the set was read from or written to, and the DacRange it last read or
+			// wrote there (none for a set not read yet or handed to SetRow, which writes its own).
+			private string m_Database;
+			private int? m_StoredDacRange;
+
 			private static HashSet<WeakReference> m_Registry = new HashSet<WeakReference>();
 
 			public static ParameterSet Empty
@@ -812,17 +818,17 @@ namespace Agilent.SAPhysics.AlignData.CalFiles
 
 			internal static void UpdateAll( DataContext db )
 			{
-				DoToAll( target => target.UpdateRow( db ) );
+				DoToAll( db, target => target.UpdateRow( db ) );
 			}
 
 			internal static void RefreshAll( DataContext db )
 			{
-				DoToAll( target => target.RefreshRow( db ) );
+				DoToAll( db, target => target.RefreshRow( db ) );
 			}
 			// Since the owner of an instance may be gone before the next call to Update or Set index,
 			// all live instances are kept in a registry of weak references and the static methods
-			// update or refresh every instance still alive.
-			private static void DoToAll( Action<ParameterSet> action )
+			// update or refresh every instance still alive that belongs to the database of db.
+			private static void DoToAll( DataContext db, Action<ParameterSet> action )
 			{
 				// Get rid of any no length weak references
 				m_Registry.RemoveWhere( x => !x.IsAlive );
@@ -841,15 +847,21 @@ namespace Agilent.SAPhysics.AlignData.CalFiles
 						continue;
 					}
 
-					// Target can still be null if the object was collected after the prune, and an
-					// Empty set has no row to update or refresh.
-					if( target == null || !target.RowFound )
+					// Target can still be null if the object was collected after the prune, an
+					// Empty set has no row to update or refresh, and a set of another database is
+					// not this one's to write or reload.
+					if( target == null || !target.RowFound || target.m_Database != DatabaseOf( db ) )
 					{
 						continue;
 					}
 
 					action( target );
 				}
+			}
+
+			private static string DatabaseOf( DataContext db )
+			{
+				return db.Connection.DataSource + "/" + db.Connection.Database;
 			}
 
 			private ParameterSet()
@@ -889,14 +901,24 @@ namespace Agilent.SAPhysics.AlignData.CalFiles
             public List<double> AlignFrequencies { get; set; }
             public List<int> AlignEAttens { get; set; }
 
+			// The row is taken from db when it is stored there, since the set may have been read
+			// through a context that Update or Copy has since replaced.
+			private void BindRow( DataContext db )
+			{
+				this.m_Row = db.GetTable<ExtendedRow>().FirstOrDefault( row => row.IFPath == this.m_Row.IFPath ) ?? this.m_Row;
+			}
+
 			public void RefreshRow( DataContext db )
 			{
+				BindRow( db );
                 // DacRange is shared by every IF path: all sets read it from the one legacy row
                 // with Index 2. FirstOrDefault gives 0 when that row is missing, and the cast
                 // truncates a stored 3.7 to 3.
                 this.DacRange = ( from row in db.GetTable<LegacyRow>()
                                   where row.Index.Equals( 2 )
 								  select (int)row.Value ).FirstOrDefault();
+                this.m_StoredDacRange = this.DacRange;
+                this.m_Database = DatabaseOf( db );
                 this.AlignIFBW = this.m_Row.IFBW;
                 this.AcquisitionTime = this.m_Row.AcquisitionTime;
                 this.IFAttenuation = this.m_Row.IFAttenuation;
@@ -913,6 +935,8 @@ namespace Agilent.SAPhysics.AlignData.CalFiles
 			{
 				// DC range now in this class
 				m_Row = row;
+				m_Database = DatabaseOf( db );
+				m_StoredDacRange = null;
 				UpdateRow( db );
 			}
 
@@ -925,9 +949,7 @@ namespace Agilent.SAPhysics.AlignData.CalFiles
 					return;
 				}
 
-				// The row is taken from db when it is stored there, since the set may have been read
-				// through a context that Update or Copy has since replaced.
-				this.m_Row = db.GetTable<ExtendedRow>().FirstOrDefault( row => row.IFPath == this.m_Row.IFPath ) ?? this.m_Row;
+				BindRow( db );
 
 				var legacyLONullingAlignParamsTable = db.GetTable<LegacyRow>();
 				// Single throws when the legacy table has no row with Index 2 or has more than
@@ -936,13 +958,14 @@ namespace Agilent.SAPhysics.AlignData.CalFiles
 					                                    where row.Index.Equals( 2 )
 													    select row ).Single();
 				// Value is compared after truncation to int, so a stored 3.7 with DacRange 3 is
-				// left as it is rather than rewritten to 3.
-				if( (int)legacyLONullingAlignParamsEntry.Value != this.DacRange )
+				// left as it is rather than rewritten to 3. Only a DacRange changed in this set is
+				// written, so an unchanged set later in UpdateAll does not undo another set's change.
+				if( (int)legacyLONullingAlignParamsEntry.Value != this.DacRange && this.DacRange != this.m_StoredDacRange )
 				{
-					// Writing DacRange through any one set changes it for every IF path, and later
-					// sets in UpdateAll can overwrite it with their own copy.
+					// Writing DacRange through any one set changes it for every IF path.
 					legacyLONullingAlignParamsEntry.Value = this.DacRange;
 				}
+				this.m_StoredDacRange = this.DacRange;
 
 				// IFPath now the index in this class
 				this.m_Row.IFBW = this.AlignIFBW;

@@ -152,6 +152,51 @@ namespace AlignData.Tests
                 Assert.Equal(0, new SqlCommand("SELECT COUNT(*) FROM [LONullingAlignmentFrequencies]", local).ExecuteScalar());
             }
         }
+
+        [Fact]
+        public void UpdateAndRefreshReachOnlyTheSetsOfTheirOwnDatabase()
+        {
+            using (var a = m_StandIn.NewDatabase(Tables.Concat(new[] { "UPDATE [LONullingAlignmentExtendedParameters] SET [IFBW] = 999",
+                "UPDATE [LONullingAlignmentParameters] SET [Value] = 9", "DELETE FROM [LONullingAlignmentFrequencies]" }).ToArray()))
+            using (var b = m_StandIn.NewDatabase(Tables))
+            {
+                ParameterSet fromA = Cal(a)[IFPath.Aif40];
+                var calB = Cal(b);
+                ParameterSet fromB = calB[IFPath.Aif40];
+                calB.Update();
+                ParameterSet reread = Cal(b)[IFPath.Aif40];
+                Assert.Equal(100, reread.AlignIFBW);
+                Assert.Equal(3, reread.DacRange);
+                Assert.Equal(2, reread.AlignFrequencies.Count);
+
+                StandIn.Execute(b, "UPDATE [LONullingAlignmentExtendedParameters] SET [IFBW] = 300");
+                calB.Refresh();
+                Assert.Equal(300, fromB.AlignIFBW);
+                Assert.Equal(999, fromA.AlignIFBW);
+                Assert.Equal(9, fromA.DacRange);
+                Assert.Empty(fromA.AlignFrequencies);
+            }
+        }
+
+        [Fact]
+        public void UpdateAsFirstCallKeepsTheOneChangedDacRange()
+        {
+            using (var connection = m_StandIn.NewDatabase(Tables.Concat(new[] { "INSERT INTO [LONullingAlignmentExtendedParameters] VALUES (1, 1, 1, 1, 1), (4, 1, 1, 1, 1)" }).ToArray()))
+            {
+                var reader = Cal(connection);
+                ParameterSet first = reader[IFPath.Narrowband];
+                ParameterSet changed = reader[IFPath.Aif255];
+                ParameterSet last = reader[IFPath.Aif40];
+                changed.DacRange = 12;
+                last.AlignIFBW = 150;
+                Cal(connection).Update();
+                GC.KeepAlive(new[] { first, changed, last });
+
+                ParameterSet reread = Cal(connection)[IFPath.Aif40];
+                Assert.Equal(12, reread.DacRange);
+                Assert.Equal(150, reread.AlignIFBW);
+            }
+        }
     }
 
     [Collection("StandIn")]
