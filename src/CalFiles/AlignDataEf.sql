@@ -45,13 +45,6 @@ CREATE TABLE [SupportedProbes] (
     [Description] nvarchar(100) NULL,
     CONSTRAINT [PK_SupportedProbes] PRIMARY KEY ([ProbeID], [ProbeModel])
 );
-CREATE TABLE [ProbeCorrectionFilterCoeffsValues] (
-    [ParentID] int NOT NULL,
-    [Index] int NOT NULL,
-    [Value] float NOT NULL,
-    CONSTRAINT [PK_ProbeCorrectionFilterCoeffsValues] PRIMARY KEY ([ParentID], [Index]),
-    CONSTRAINT [FK_ProbeCorrectionFilterCoeffsValues_Probes] FOREIGN KEY ([ParentID]) REFERENCES [Probes] ([UniqueID])
-);
 CREATE TABLE [Probes] (
     [UniqueID] int IDENTITY(1,1) NOT NULL,
     [ProbeID] int NOT NULL,
@@ -68,6 +61,13 @@ CREATE TABLE [Probes] (
     [InputPort] int NOT NULL,
     [Gain] float NULL,
     CONSTRAINT [PK_Probes] PRIMARY KEY ([UniqueID])
+);
+CREATE TABLE [ProbeCorrectionFilterCoeffsValues] (
+    [ParentID] int NOT NULL,
+    [Index] int NOT NULL,
+    [Value] float NOT NULL,
+    CONSTRAINT [PK_ProbeCorrectionFilterCoeffsValues] PRIMARY KEY ([ParentID], [Index]),
+    CONSTRAINT [FK_ProbeCorrectionFilterCoeffsValues_Probes] FOREIGN KEY ([ParentID]) REFERENCES [Probes] ([UniqueID])
 );
 CREATE TABLE [TailData] (
     [ID] int IDENTITY(1,1) NOT NULL,

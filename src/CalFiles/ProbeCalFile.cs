@@ -613,13 +613,17 @@ namespace Agilent.SAPhysics.AlignData.CalFiles
 
 		/// <summary>
 		/// Deleting an entity in the Added state detaches it, so unsaved rows are dropped without
-		/// touching the store.
+		/// touching the store. Deleting an added probe detaches its added coefficients too, so
+		/// their entries are skipped.
 		/// </summary>
 		protected override void ClearPendingAdds()
 		{
-			foreach(var addedEntry in m_Context.ObjectStateManager.GetObjectStateEntries(EntityState.Added))
+			foreach(var addedEntry in m_Context.ObjectStateManager.GetObjectStateEntries(EntityState.Added).ToList())
 			{
-				m_Context.DeleteObject(addedEntry.Entity);
+				if(addedEntry.State != EntityState.Detached)
+				{
+					m_Context.DeleteObject(addedEntry.Entity);
+				}
 			}
 		}
 
@@ -671,7 +675,9 @@ namespace Agilent.SAPhysics.AlignData.CalFiles
 		/// <summary>
 		/// Invoked through reflection (see Initialize). Existing destination rows are deleted and
 		/// saved before the bulk copy, so copied rows do not land beside the old ones. The source
-		/// table is read whole, named by FileName and quoted. Afterwards the context is replaced so
+		/// table is read whole, named by FileName and quoted; for the probe and coefficient tables,
+		/// which DeleteRows empties together, both are copied, probes first, with their UniqueIDs
+		/// kept so the coefficients still point at them. Afterwards the context is replaced so
 		/// cached entities do not show the deleted rows.
 		/// </summary>
 		private void CopyFromDb(SqlConnection fromDb)
@@ -682,25 +688,29 @@ namespace Agilent.SAPhysics.AlignData.CalFiles
 				{
 					DeleteRows();
 
-					var cmd = new SqlCommand(String.Format("SELECT * FROM {0}", new SqlCommandBuilder().QuoteIdentifier(FileName)), fromDb);
-					var reader = cmd.ExecuteReader();
-
-					using (SqlBulkCopy copy = new SqlBulkCopy(m_DatabaseConnection))
+					bool probeTables = FileName == "Probes" || FileName == "ProbeCorrectionFilterCoeffsValues";
+					foreach (string table in probeTables ? new[] { "Probes", "ProbeCorrectionFilterCoeffsValues" } : new[] { FileName })
 					{
-						try
+						var cmd = new SqlCommand(String.Format("SELECT * FROM {0}", new SqlCommandBuilder().QuoteIdentifier(table)), fromDb);
+						var reader = cmd.ExecuteReader();
+
+						using (SqlBulkCopy copy = new SqlBulkCopy(m_DatabaseConnection, SqlBulkCopyOptions.KeepIdentity, null))
 						{
-							copy.DestinationTableName = FileName;
-							copy.WriteToServer(reader);
-						}
-						catch (Exception e)
-						{
-							// Only the message of the inner exception is kept. The reader is
-							// closed in finally whether or not the copy succeeds.
-							throw new Exception("Error in Copy" + Environment.NewLine + e.Message);
-						}
-						finally
-						{
-							reader.Close();
+							try
+							{
+								copy.DestinationTableName = table;
+								copy.WriteToServer(reader);
+							}
+							catch (Exception e)
+							{
+								// Only the message of the inner exception is kept. The reader is
+								// closed in finally whether or not the copy succeeds.
+								throw new Exception("Error in Copy" + Environment.NewLine + e.Message);
+							}
+							finally
+							{
+								reader.Close();
+							}
 						}
 					}
 

@@ -278,10 +278,12 @@ namespace Agilent.SAPhysics.AlignData.CalFiles
         protected override void ClearPendingAdds()
         {
 
+            // The entities are listed before any is deleted: deleting an added parent detaches its
+            // added values, whose entries can then no longer be read.
             foreach (TailData data in
-                from x in m_Context.ObjectStateManager.GetObjectStateEntries(EntityState.Added).Select(x => x.Entity)
+                (from x in m_Context.ObjectStateManager.GetObjectStateEntries(EntityState.Added).Select(x => x.Entity)
                 where x is TailData
-                select x)
+                select x).ToList())
             {
                 this.m_Context.DeleteObject(data);
                 this.SendItemChanged(data, null);
@@ -392,7 +394,8 @@ namespace Agilent.SAPhysics.AlignData.CalFiles
                         SqlCommand selectCommand = new SqlCommand("SELECT * FROM " + table, fromDb);
                         SqlDataReader reader = selectCommand.ExecuteReader();
 
-                        using (SqlBulkCopy copy = new SqlBulkCopy(m_DatabaseConnection))
+                        // The source's IDs are kept, so the copied values still point at their parents.
+                        using (SqlBulkCopy copy = new SqlBulkCopy(m_DatabaseConnection, SqlBulkCopyOptions.KeepIdentity, null))
                         {
                             try
                             {

@@ -279,6 +279,7 @@ namespace SqlServerStandIn
             // Depths at which a TOP's LIMIT is still to be placed.
             var limits = new Stack<KeyValuePair<int, string>>();
             int depth = 0;
+            bool identity = false;
             for (int i = 0; i < tokens.Count; i++)
             {
                 Token token = tokens[i];
@@ -358,14 +359,22 @@ namespace SqlServerStandIn
                 }
                 else if ((token.Is("int") || token.Is("bigint")) && next >= 0 && tokens[next].Is("IDENTITY"))
                 {
-                    // An identity key is SQLite's rowid: INTEGER PRIMARY KEY.
-                    output.Add(new Token(Kind.Word, "INTEGER"));
+                    // An identity column is SQLite's rowid with AUTOINCREMENT, which numbers new rows
+                    // past every value used before, as SQL Server does; the table's PRIMARY KEY
+                    // then becomes UNIQUE.
+                    output.Add(new Token(Kind.Word, "INTEGER PRIMARY KEY AUTOINCREMENT"));
+                    identity = true;
                     i = next;
                     int after = NextWord(tokens, i);
                     if (after >= 0 && tokens[after].IsSymbol("("))
                     {
                         Arguments(tokens, after, out i);
                     }
+                }
+                else if (identity && token.Is("PRIMARY") && next >= 0 && tokens[next].Is("KEY"))
+                {
+                    output.Add(new Token(Kind.Word, "UNIQUE"));
+                    i = next;
                 }
                 else if (token.Is("CLUSTERED") || token.Is("NONCLUSTERED"))
                 {

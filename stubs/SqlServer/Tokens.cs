@@ -86,6 +86,9 @@ namespace SqlServerStandIn
         public int Length;
         public byte Scale;
         public string Name;
+        // Flagged in COLMETADATA as SQL Server flags an IDENTITY column; SqlBulkCopy leaves such a
+        // column out unless told to keep identity values.
+        public bool Identity;
 
         public bool IsPlp
         {
@@ -407,10 +410,12 @@ namespace SqlServerStandIn
             }
             var names = new string[reader.FieldCount];
             var types = new TypeInfo[reader.FieldCount];
+            System.Data.DataTable schema = reader.GetSchemaTable();
             for (int i = 0; i < types.Length; i++)
             {
                 names[i] = reader.GetName(i);
                 types[i] = TypeInfo.ForColumn(reader.GetDataTypeName(i), rows, i);
+                types[i].Identity = true.Equals(schema.Rows[i]["IsAutoIncrement"]);
             }
             Write(writer, names, types, rows);
             return rows.Count;
@@ -423,7 +428,7 @@ namespace SqlServerStandIn
             for (int i = 0; i < types.Length; i++)
             {
                 writer.Write(0);
-                writer.Write((ushort)0x09);
+                writer.Write((ushort)(types[i].Identity ? 0x19 : 0x09));
                 types[i].WriteInfo(writer);
                 writer.BVarChar(names[i]);
             }

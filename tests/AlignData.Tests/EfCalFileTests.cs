@@ -87,13 +87,17 @@ namespace AlignData.Tests
                     Assert.Equal(1.0, cal.GetValue(Low, 1));
                     cal.Refresh();
                     Assert.Equal(2.0, cal.GetValue(Low, 1));
+                    var unsaved = new TailDataParameters(true, 5, true, true, 5, true);
+                    cal.SetTailDataValue(unsaved, 1, 9.0);
 
                     int notified = 0;
                     cal.ItemChanged += (sender, e) => notified++;
                     cal.DoNotify();
+                    // The local identity counter is past the master's IDs: the copy keeps them.
                     cal.CopyFrom(master);
-                    Assert.Equal(2, notified);
+                    Assert.Equal(3, notified);
                     Assert.True(double.IsNaN(cal.GetValue(Low, 1)));
+                    Assert.True(double.IsNaN(Cal(local).GetValue(unsaved, 1)));
                     Assert.Equal(5.5, cal.GetValue(High, 5));
                     Assert.Equal(4.5, Cal(local).GetValue(High, 4));
 
@@ -160,6 +164,19 @@ namespace AlignData.Tests
         static ProbeCalFile Cal(SqlConnection connection, string fileName = "Probes")
         {
             return new ProbeCalFile { FileName = fileName, DatabaseConnection = connection };
+        }
+
+        static string Rows(SqlConnection connection, string table)
+        {
+            var rows = new List<string>();
+            using (var reader = new SqlCommand("SELECT * FROM [" + table + "] ORDER BY 1, 2", connection).ExecuteReader())
+            {
+                while (reader.Read())
+                {
+                    rows.Add(string.Join(",", Enumerable.Range(0, reader.FieldCount).Select(reader.GetValue)));
+                }
+            }
+            return string.Join(";", rows);
         }
 
         [Fact]
@@ -237,9 +254,9 @@ namespace AlignData.Tests
             using (var master = TailDataCalFileTests.EfDatabase(m_StandIn,
                 "INSERT INTO [Probes] ([UniqueID], [ProbeID], [ProbeModel], [ProbeSerialNumber], [Impedance], [InputPort], [Gain]) VALUES (5, 7, 'N2795A', 'SN9', 50, 2, 1.0)",
                 "INSERT INTO [ProbeCorrectionFilterCoeffsValues] VALUES (5, 0, 9.5), (5, 1, 9.75)"))
-            using (var local = TailDataCalFileTests.EfDatabase(m_StandIn,
-                "INSERT INTO [Probes] ([UniqueID], [ProbeID], [ProbeModel], [ProbeSerialNumber], [Impedance], [InputPort], [Gain]) VALUES (5, 7, 'N2795A', 'SN1', 50, 1, 1.0)",
-                "INSERT INTO [ProbeCorrectionFilterCoeffsValues] VALUES (5, 0, 1.0)"))
+            using (var local = TailDataCalFileTests.EfDatabase(m_StandIn, Supported,
+                "INSERT INTO [Probes] ([UniqueID], [ProbeID], [ProbeModel], [ProbeSerialNumber], [Impedance], [InputPort], [Gain]) VALUES (8, 7, 'N2795A', 'SN1', 50, 1, 1.0)",
+                "INSERT INTO [ProbeCorrectionFilterCoeffsValues] VALUES (8, 0, 1.0)"))
             {
                 ProbeParameters key = ProbeCalFile.BuildProbeKeyParameters(7, "N2795A", "SN1", 1);
                 var cal = Cal(local);
@@ -255,14 +272,21 @@ namespace AlignData.Tests
                 cal.DoNotify();
                 Assert.Equal(2, notified);
 
-                // The coefficients first, then the probes they belong to.
-                Cal(local, "ProbeCorrectionFilterCoeffsValues").CopyFrom(master);
+                cal.GetUserProbeInfo(7, "N2795A", "SN2", 1);
+                Assert.True(cal.SetCoefficientValue(ProbeCalFile.BuildProbeKeyParameters(7, "N2795A", "SN2", 1), 0, 3.0));
+                // Both tables, with the master's UniqueID although the local identity counter is past it.
                 cal.CopyFrom(master);
+                foreach (string table in new[] { "Probes", "ProbeCorrectionFilterCoeffsValues" })
+                {
+                    Assert.Equal(Rows(master, table), Rows(local, table));
+                }
                 ProbeParameters masterKey = ProbeCalFile.BuildProbeKeyParameters(7, "N2795A", "SN9", 2);
                 var reread = Cal(local);
                 Assert.Equal(new[] { 0, 1 }, reread.GetCoefficientIndices(masterKey));
                 Assert.Equal(9.75, reread[masterKey, 1]);
                 Assert.Null(reread.GetCoefficientIndices(key));
+
+                Assert.Null(reread.GetCoefficientIndices(ProbeCalFile.BuildProbeKeyParameters(7, "N2795A", "SN2", 1)));
 
                 cal.Blank();
                 Assert.Null(Cal(local).GetProbeRowsForPort(2));
