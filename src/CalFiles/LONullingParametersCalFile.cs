@@ -832,6 +832,7 @@ namespace Agilent.SAPhysics.AlignData.CalFiles
 			{
 				// Get rid of any no length weak references
 				m_Registry.RemoveWhere( x => !x.IsAlive );
+				string database = DatabaseOf( db );
 
 				// Update the rest
                 foreach( WeakReference weakRef in  m_Registry )
@@ -850,11 +851,12 @@ namespace Agilent.SAPhysics.AlignData.CalFiles
 					// Target can still be null if the object was collected after the prune, an
 					// Empty set has no row to update or refresh, and a set of another database is
 					// not this one's to write or reload.
-					if( target == null || !target.RowFound || target.m_Database != DatabaseOf( db ) )
+					if( target == null || !target.RowFound || target.m_Database != database )
 					{
 						continue;
 					}
 
+					target.BindRow( db );
 					action( target );
 				}
 			}
@@ -910,7 +912,6 @@ namespace Agilent.SAPhysics.AlignData.CalFiles
 
 			public void RefreshRow( DataContext db )
 			{
-				BindRow( db );
                 // DacRange is shared by every IF path: all sets read it from the one legacy row
                 // with Index 2. FirstOrDefault gives 0 when that row is missing, and the cast
                 // truncates a stored 3.7 to 3.
@@ -948,8 +949,6 @@ namespace Agilent.SAPhysics.AlignData.CalFiles
 				{
 					return;
 				}
-
-				BindRow( db );
 
 				var legacyLONullingAlignParamsTable = db.GetTable<LegacyRow>();
 				// Single throws when the legacy table has no row with Index 2 or has more than
