@@ -100,6 +100,8 @@ namespace Agilent.SAPhysics.AlignData.CalFiles
         protected Object m_Lock;
         // Actual internal pointer to the database.
         protected DataContext m_dataBase;
+        // The transaction a copy runs in (see InTransaction); null outside a copy.
+        protected SqlTransaction m_CopyTransaction;
         // Cached compiled query
         protected object m_compiledGetValueQuery;
         // Declared here for access in serialization for persitence
@@ -644,7 +646,7 @@ namespace Agilent.SAPhysics.AlignData.CalFiles
                 // Pending inserts are dropped before the copy, so rows added locally but not yet
                 // submitted are not mixed into the copied data.
                 ClearPendingAdds();
-                m_CopyGenericMethod.Invoke(this, new Object[] { fromDb });
+                InTransaction(() => m_CopyGenericMethod.Invoke(this, new Object[] { fromDb }));
             }
 
             // DoNotify runs after m_Lock is released and then takes m_Lock again itself. The
@@ -670,11 +672,45 @@ namespace Agilent.SAPhysics.AlignData.CalFiles
         }
 
         /// <summary>
+        /// Runs a copy in one transaction on this cal file's connection, committed only when the
+        /// copy ends without an error, so a copy that fails part way leaves the table as it was.
+        /// The DataContext (see SafeSubmit) and the bulk copies take m_CopyTransaction.
+        /// </summary>
+        protected void InTransaction(Action copy)
+        {
+            lock (m_DatabaseConnection)
+            {
+                m_CopyTransaction = m_DatabaseConnection.BeginTransaction();
+                try
+                {
+                    if (m_dataBase != null)
+                    {
+                        m_dataBase.Transaction = m_CopyTransaction;
+                    }
+                    copy();
+                    m_CopyTransaction.Commit();
+                }
+                finally
+                {
+                    // Rolls back a transaction that was not committed.
+                    m_CopyTransaction.Dispose();
+                    m_CopyTransaction = null;
+                    if (m_dataBase != null)
+                    {
+                        m_dataBase.Transaction = null;
+                    }
+                }
+            }
+        }
+
+        /// <summary>
         /// Submits changes without having to worry about concurrency errors
         /// </summary>
         protected void SafeSubmit()
         {
             Boolean conflict = true;
+            // A copy may have replaced the DataContext; its submits belong to the copy's transaction.
+            m_dataBase.Transaction = m_CopyTransaction;
             // Retries until a submit raises no ChangeConflictException. Each conflict is resolved
             // with KeepChanges, so this object's pending edits win over database values and are
             // submitted again. There is no retry limit: a row that conflicts on every attempt
@@ -743,9 +779,13 @@ namespace Agilent.SAPhysics.AlignData.CalFiles
             // DisconnectCalFile.
             m_evHandler = ValueChangeCallback;
             ((BasicCalFile)_calFile).ItemChanged += m_evHandler;
-            // The cache starts as zeros. Entries reflect cal file values only after ItemChanged
-            // events arrive, for example from DoNotify.
+            // The cache starts from the cal file's values (NaN for a missing index, as GetValue
+            // reads it) and ItemChanged events keep it current.
             m_cache = new double[size];
+            for (int index = 0; index < size; index++)
+            {
+                m_cache[index] = calFileIn.GetValue(index);
+            }
         }
 
         /// <summary>

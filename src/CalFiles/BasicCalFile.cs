@@ -168,7 +168,7 @@ namespace Agilent.SAPhysics.AlignData.CalFiles
 
         /// <summary>
         /// values[0] maps to startIndex. For example, startIndex 10 with three values writes
-        /// indices 10, 11 and 12; endIndex only limits which database rows are selected.
+        /// indices 10, 11 and 12; a stored row up to endIndex that has no value makes it throw.
         /// </summary>
         public bool SetRange(int startIndex, int endIndex, double[] values, bool addRow)
         {
@@ -202,7 +202,7 @@ namespace Agilent.SAPhysics.AlignData.CalFiles
 
                 ClearPendingAdds();
 
-                m_CopyDictionaryGenericMethod.Invoke(this, new object[] { values });
+                InTransaction(() => m_CopyDictionaryGenericMethod.Invoke(this, new object[] { values }));
             }
 
             DoNotify();
@@ -325,11 +325,14 @@ namespace Agilent.SAPhysics.AlignData.CalFiles
 
             // found[i] corresponds to index startIndex + i.
             bool[] found = new bool[values.Length];       // Keeps track of which ones we found already in cal file
+            // Stored rows are matched up to endIndex or the last value's index, whichever is later,
+            // so a value past endIndex updates its row instead of queuing it again.
+            int lastIndex = Math.Max(endIndex, startIndex + values.Length - 1);
 
             lock (m_DatabaseConnection)
             {
                 var query = from calFile in m_dataBase.GetTable<T>()
-                            where calFile.Index >= startIndex && calFile.Index <= endIndex
+                            where calFile.Index >= startIndex && calFile.Index <= lastIndex
                             select calFile;
                 foreach (T calFile in query)
                 {
@@ -447,7 +450,7 @@ namespace Agilent.SAPhysics.AlignData.CalFiles
                     // using SqlBulkCopy to copy from one database (possibly not opened) to another
                     SqlCommand command = new SqlCommand("SELECT * FROM [" + m_InternalTableName.Replace("]", "]]") + "]", fromDb);
                     SqlDataReader reader = command.ExecuteReader();
-                    using (SqlBulkCopy bulkCopy = new SqlBulkCopy(m_DatabaseConnection))
+                    using (SqlBulkCopy bulkCopy = new SqlBulkCopy(m_DatabaseConnection, SqlBulkCopyOptions.Default, m_CopyTransaction))
                     {
                         try
                         {

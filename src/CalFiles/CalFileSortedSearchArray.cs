@@ -13,14 +13,19 @@ namespace Agilent.SAPhysics.AlignData.CalFiles
         private int m_maxSortSize;
         private double[] m_cache;
         /// <summary>
-        /// Starts with all zeros and m_maxSortSize of 0, so searches cover nothing until a change
-        /// event arrives. Size 0 makes FindMaxSortedSize throw on the first event.
+        /// Starts from the cal file's values (NaN for a missing index) and their sorted run. Size 0
+        /// makes FindMaxSortedSize throw on the first event.
         /// </summary>
         public CalFileSortedSearchArray(BasicCalFile calFileIn, int size): base(calFileIn)
         {
             m_evHandler = new BasicCalFile.ItemChangedEventHandler(ValueChangeCallback);
             ((BasicCalFile)_calFile).ItemChanged += m_evHandler;
             m_cache = new double[size];
+            for (int index = 0; index < size; index++)
+            {
+                m_cache[index] = calFileIn.GetValue(index);
+            }
+            m_maxSortSize = size > 0 ? FindMaxSortedSize() : 0;
         }
 
         public override void DisconnectCalFile()
@@ -121,7 +126,7 @@ namespace Agilent.SAPhysics.AlignData.CalFiles
             for (int i = 1; i < m_cache.Length; i++)
             {
                 double v = m_cache[i];
-                if (v <= lastVal) break;
+                if (!(v > lastVal)) break;
                 ret = i;
                 lastVal = v;
             }

@@ -346,13 +346,15 @@ namespace Agilent.SAPhysics.AlignData.CalFiles
                 }
             }
 
-            // Pending adds are consulted only when the database has no row. With neither, the
-            // returned default row has RowFound false.
+            // Pending adds are consulted only when the database has no row, and come back as a
+            // found copy, as database rows do. With neither, the returned default row has
+            // RowFound false.
             if (!retRow.RowFound)
             {
                 if (m_pendingAdds.ContainsKey(index))
                 {
-                    retRow = m_pendingAdds[index];
+                    CalRow row = m_pendingAdds[index];
+                    retRow = new CalRow(row.RBW, row.VBW, row.P1, row.P2, row.P3, row.Detector, row.MinErr6db, row.MaxErr6db, row.Tune2DacDelta);
                 }
             }
             return retRow;
@@ -470,8 +472,8 @@ namespace Agilent.SAPhysics.AlignData.CalFiles
                     var table = m_dataBase.GetTable<T>();
                     IEnumerable<T> rows = table.Select(calFile => calFile).ToList();
                     // The destination table is emptied and submitted before the bulk copy. This
-                    // prevents primary key clashes with the copied rows, but if the copy then
-                    // fails, the table stays empty.
+                    // prevents primary key clashes with the copied rows; both run in the copy's
+                    // transaction, so if the copy then fails, the table keeps its rows.
                     table.DeleteAllOnSubmit<T>(rows);
                     this.SafeSubmit();
 
@@ -482,7 +484,7 @@ namespace Agilent.SAPhysics.AlignData.CalFiles
                     SqlCommand source = new SqlCommand("SELECT * FROM " + quotedTableName, fromDb);
                     SqlDataReader soureReader = source.ExecuteReader();
 
-                    using (SqlBulkCopy bulkCopier = new SqlBulkCopy(m_DatabaseConnection))
+                    using (SqlBulkCopy bulkCopier = new SqlBulkCopy(m_DatabaseConnection, SqlBulkCopyOptions.Default, m_CopyTransaction))
                     {
                         try
                         {

@@ -383,7 +383,7 @@ namespace Agilent.SAPhysics.AlignData.CalFiles
 					SqlCommand source = new SqlCommand("SELECT * FROM " + m_InternalTableName, fromDb);
 					SqlDataReader rdr = source.ExecuteReader();
 
-					using (SqlBulkCopy bc = new SqlBulkCopy(m_DatabaseConnection))
+					using (SqlBulkCopy bc = new SqlBulkCopy(m_DatabaseConnection, SqlBulkCopyOptions.Default, m_CopyTransaction))
 					{
 						try
 						{

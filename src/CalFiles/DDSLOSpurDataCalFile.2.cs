@@ -369,7 +369,7 @@ namespace Agilent.SAPhysics.AlignData.CalFiles
                     System.Data.SqlClient.SqlCommand command = new SqlCommand("SELECT * FROM " + m_InternalTableName,
                                                                                fromDb);
                     SqlDataReader reader = command.ExecuteReader();
-                    using (SqlBulkCopy bulkCopy = new SqlBulkCopy(this.m_DatabaseConnection))
+                    using (SqlBulkCopy bulkCopy = new SqlBulkCopy(this.m_DatabaseConnection, SqlBulkCopyOptions.Default, m_CopyTransaction))
                     {
                         try
                         {

@@ -529,7 +529,7 @@ namespace Agilent.SAPhysics.AlignData.CalFiles
                     // must be a plain table name.
                     SqlCommand copyCommand = new SqlCommand("SELECT * FROM " + m_InternalTableName, fromDb);
                     SqlDataReader myReader = copyCommand.ExecuteReader();
-                    using (SqlBulkCopy myBulkCopy = new SqlBulkCopy(toDb))
+                    using (SqlBulkCopy myBulkCopy = new SqlBulkCopy(toDb, SqlBulkCopyOptions.Default, m_CopyTransaction))
                     {
                         try
                         {
@@ -637,6 +637,12 @@ namespace Agilent.SAPhysics.AlignData.CalFiles
                 retVal = temp.ToDictionary(
                                     k => new Tuple<double, int>(k.CenterFreq, k.Band),
                                     v => (DoublyFlatnessCalRow)v);
+            }
+
+            // Pending rows are merged in after the database rows, as in every other read.
+            foreach (var row in this.m_pendingAdds.Values)
+            {
+                retVal.Add(new Tuple<double, int>(row.CenterFreq, row.Band), row);
             }
 
             return retVal;

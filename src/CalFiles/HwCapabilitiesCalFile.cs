@@ -843,7 +843,7 @@ namespace Agilent.SAPhysics.AlignData.CalFiles
 					SqlDataReader dr = cmd.ExecuteReader();
 					// SqlBulkCopy writes past the DataContext. The context does not see the new
 					// rows, which is why it is replaced below.
-					using (SqlBulkCopy bc = new SqlBulkCopy(m_DatabaseConnection))
+					using (SqlBulkCopy bc = new SqlBulkCopy(m_DatabaseConnection, SqlBulkCopyOptions.Default, m_CopyTransaction))
 					{
 						try
 						{

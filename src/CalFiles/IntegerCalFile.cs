@@ -246,7 +246,7 @@ namespace Agilent.SAPhysics.AlignData.CalFiles
                 // Staged rows are dropped first so they cannot reappear after the table has been
                 // replaced.
                 ClearPendingAdds();
-                m_CopyDictionaryGenericMethod.Invoke(this, new Object[] { values });
+                InTransaction(() => m_CopyDictionaryGenericMethod.Invoke(this, new Object[] { values }));
             }
             // Notification happens outside m_Lock, and it carries no arguments.
             DoNotify();
@@ -528,10 +528,13 @@ namespace Agilent.SAPhysics.AlignData.CalFiles
             bool retVal = true;
             // processed[i] records whether index startIndex + i matched an existing row.
             bool[] processed = new bool[values.Length];
+            // Stored rows are matched up to endIndex or the last value's index, whichever is later,
+            // so a value past endIndex updates its row instead of queuing it again.
+            int lastIndex = Math.Max(endIndex, startIndex + values.Length - 1);
             lock (m_DatabaseConnection)
             {
                 foreach (T calFileRow in m_dataBase.GetTable<T>().Where(calFile =>
-                    (calFile.Index >= startIndex && calFile.Index <= endIndex)))
+                    (calFile.Index >= startIndex && calFile.Index <= lastIndex)))
                 {
                     // Example: startIndex 10 and row index 12 give offset 2, so values[2] is used.
                     int index = calFileRow.Index - startIndex;
@@ -645,7 +648,7 @@ namespace Agilent.SAPhysics.AlignData.CalFiles
                     SqlCommand cmd = new SqlCommand(
                         string.Format("SELECT * FROM {0}", m_InternalTableName), fromDb);
                     SqlDataReader rdr = cmd.ExecuteReader();
-                    using (SqlBulkCopy bulkLoader = new SqlBulkCopy(m_DatabaseConnection))
+                    using (SqlBulkCopy bulkLoader = new SqlBulkCopy(m_DatabaseConnection, SqlBulkCopyOptions.Default, m_CopyTransaction))
                     {
                         try
                         {

@@ -393,10 +393,10 @@ namespace Agilent.SAPhysics.AlignData.CalFiles
 			// is used for the source select and the bulk copy destination.
 			var tableName = tableAttribute.Name ?? typeof( T ).Name;
 
-			var command = new SqlCommand( "SELECT * FROM " + tableName, fromDb );
-			var dataReader = command.ExecuteReader();
+			using var command = new SqlCommand( "SELECT * FROM " + tableName, fromDb );
+			using var dataReader = command.ExecuteReader();
 
-			using( var copier = new SqlBulkCopy( m_DatabaseConnection ) )
+			using( var copier = new SqlBulkCopy( m_DatabaseConnection, SqlBulkCopyOptions.Default, m_CopyTransaction ) )
 			{
 				try
 				{

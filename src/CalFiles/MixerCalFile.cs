@@ -749,7 +749,7 @@ namespace Agilent.SAPhysics.AlignData.CalFiles
                     // succeeds. If it fails, only the inner message is kept in the new exception.
                     SqlDataReader MyReader = myCommand.ExecuteReader();
 
-                    using (SqlBulkCopy sqlBulkCopy = new SqlBulkCopy(m_DatabaseConnection))
+                    using (SqlBulkCopy sqlBulkCopy = new SqlBulkCopy(m_DatabaseConnection, SqlBulkCopyOptions.Default, m_CopyTransaction))
                     {
                         try
                         {

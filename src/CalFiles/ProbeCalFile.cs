@@ -694,7 +694,7 @@ namespace Agilent.SAPhysics.AlignData.CalFiles
 						var cmd = new SqlCommand(String.Format("SELECT * FROM {0}", new SqlCommandBuilder().QuoteIdentifier(table)), fromDb);
 						var reader = cmd.ExecuteReader();
 
-						using (SqlBulkCopy copy = new SqlBulkCopy(m_DatabaseConnection, SqlBulkCopyOptions.KeepIdentity, null))
+						using (SqlBulkCopy copy = new SqlBulkCopy(m_DatabaseConnection, SqlBulkCopyOptions.KeepIdentity, m_CopyTransaction))
 						{
 							try
 							{

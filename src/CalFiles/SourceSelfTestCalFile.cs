@@ -390,7 +390,7 @@ namespace Agilent.SAPhysics.AlignData.CalFiles
                         string quotedTableName = String.Join(".", m_InternalTableName.Split('.').Select(part => "[" + part.Replace("]", "]]") + "]").ToArray());
                         System.Data.SqlClient.SqlCommand aCommand = new SqlCommand("SELECT * FROM " + quotedTableName, fromDb);
                         System.Data.SqlClient.SqlDataReader aReader = aCommand.ExecuteReader();
-                        using (SqlBulkCopy bulkCopy = new SqlBulkCopy(m_DatabaseConnection))
+                        using (SqlBulkCopy bulkCopy = new SqlBulkCopy(m_DatabaseConnection, SqlBulkCopyOptions.Default, m_CopyTransaction))
                         {
                             try
                             {

@@ -162,7 +162,7 @@ namespace Agilent.SAPhysics.AlignData.CalFiles
                 // not survive the copy.
                 ClearPendingAdds();
 
-                m_CopyDictionaryGenericMethod.Invoke(this, new object[] { values });
+                InTransaction(() => m_CopyDictionaryGenericMethod.Invoke(this, new object[] { values }));
             }
 
             // Runs outside the lock, so listeners are notified only after the table has been
@@ -437,8 +437,8 @@ namespace Agilent.SAPhysics.AlignData.CalFiles
                     //First clear this table
                     Table<T> calDb = m_dataBase.GetTable<T>();
 
-                    // The rows are materialized before DeleteAllOnSubmit, and SafeSubmit commits
-                    // the delete before the bulk copy runs.
+                    // The rows are materialized before DeleteAllOnSubmit, and SafeSubmit sends the
+                    // delete, in the copy's transaction, before the bulk copy runs.
                     IEnumerable<T> calFiles = calDb.Select(calFile => calFile).ToList();
                     calDb.DeleteAllOnSubmit<T>(calFiles);
                     SafeSubmit();
@@ -451,7 +451,7 @@ namespace Agilent.SAPhysics.AlignData.CalFiles
                         SqlCommand cmd = new SqlCommand("SELECT * FROM " + QuoteTableName(m_InternalTableName), fromDb);
                         SqlDataReader reader = cmd.ExecuteReader();
 
-                        using (SqlBulkCopy bulkCopy = new SqlBulkCopy(m_DatabaseConnection))
+                        using (SqlBulkCopy bulkCopy = new SqlBulkCopy(m_DatabaseConnection, SqlBulkCopyOptions.Default, m_CopyTransaction))
                         {
                             try
                             {

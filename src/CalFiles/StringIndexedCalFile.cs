@@ -447,7 +447,8 @@ namespace Agilent.SAPhysics.AlignData.CalFiles
                         }
                     }
 
-                    // A failure here leaves the table already emptied by the earlier submit.
+                    // Both submits run in the copy's transaction, so a failure here leaves the
+                    // table as it was.
                     m_dataBase.SubmitChanges();
                 }
             }

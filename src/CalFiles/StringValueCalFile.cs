@@ -150,7 +150,7 @@ namespace Agilent.SAPhysics.AlignData.CalFiles
             {
                 Initialize();
                 ClearPendingAdds();
-                m_CopyDictionaryGenericMethod.Invoke(this, new object[] { values });
+                InTransaction(() => m_CopyDictionaryGenericMethod.Invoke(this, new object[] { values }));
 
             }
             // DoNotify runs outside m_Lock, so handlers that call back into this object do not run
@@ -378,11 +378,11 @@ namespace Agilent.SAPhysics.AlignData.CalFiles
                     {
                         // The source table must have the same name and a matching column layout as
                         // the destination, because all its columns are streamed by SqlBulkCopy.
-                        SqlCommand bulkCopyCmd = new SqlCommand("SELECT * FROM " + m_InternalTableName, fromDb);
+                        using SqlCommand bulkCopyCmd = new SqlCommand("SELECT * FROM " + m_InternalTableName, fromDb);
                         SqlDataReader myReader = bulkCopyCmd.ExecuteReader();
                         try
                         {
-                            using (SqlBulkCopy myBulkCopy = new SqlBulkCopy(m_DatabaseConnection))
+                            using (SqlBulkCopy myBulkCopy = new SqlBulkCopy(m_DatabaseConnection, SqlBulkCopyOptions.Default, m_CopyTransaction))
                             {
                                 myBulkCopy.DestinationTableName = m_InternalTableName;
                                 myBulkCopy.WriteToServer(myReader);

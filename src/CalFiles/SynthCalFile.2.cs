@@ -572,10 +572,13 @@ namespace Agilent.SAPhysics.AlignData.CalFiles
 			}
 
 			// A pending add is only returned when the database has no row for the index, so a
-			// committed row always wins over a queued one.
+			// committed row always wins over a queued one. It comes back as a found copy, as
+			// database rows do.
 			if (!retVal.RowFound && m_pendingAdds.ContainsKey(index))
 			{
-				retVal = m_pendingAdds[index];
+				CalRow row = m_pendingAdds[index];
+				retVal = new CalRow(row.LOHarmonic, row.VCOHarmonic, row.LOBand, row.RFBand, row.MaximumSweepRateSLN, row.MaximumSweepRateSLW,
+					row.VCOBand, row.LO_Multiplier, row.LO_MultiplierHarmonic, row.FirstLOMultiplier, row.VDubbyaMultiplier);
 			}
 			return retVal;
 		}
@@ -716,7 +719,7 @@ namespace Agilent.SAPhysics.AlignData.CalFiles
 					// identifier that exists in the source database as well.
 					using (SqlCommand cmd = new SqlCommand("SELECT * FROM " + m_InternalTableName, fromDb))
 					using (SqlDataReader calFileInfo = cmd.ExecuteReader())
-					using (SqlBulkCopy bulkCopy = new SqlBulkCopy(tempDbCon))
+					using (SqlBulkCopy bulkCopy = new SqlBulkCopy(tempDbCon, SqlBulkCopyOptions.Default, m_CopyTransaction))
 					{
 						try
 						{

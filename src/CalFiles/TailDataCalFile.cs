@@ -366,8 +366,8 @@ namespace Agilent.SAPhysics.AlignData.CalFiles
 
         /// <summary>
         /// This replaces the whole local tables with the rows from fromDb. Local rows are deleted
-        /// and saved first, then the source tables of the same names (the FileName table and its
-        /// values) are bulk copied in, and the context is rebuilt.
+        /// and saved first, then the source tables of the same names (TailData and its
+        /// TailDataValues) are bulk copied in, and the context is rebuilt.
         /// </summary>
         private void CopyFromDb(SqlConnection fromDb)
         {
@@ -389,13 +389,13 @@ namespace Agilent.SAPhysics.AlignData.CalFiles
                     // with rows still pending deletion.
                     m_Context.SaveChanges();
 
-                    foreach (string table in new[] { FileName, "TailDataValues" })
+                    foreach (string table in new[] { "TailData", "TailDataValues" })
                     {
                         SqlCommand selectCommand = new SqlCommand("SELECT * FROM " + table, fromDb);
                         SqlDataReader reader = selectCommand.ExecuteReader();
 
                         // The source's IDs are kept, so the copied values still point at their parents.
-                        using (SqlBulkCopy copy = new SqlBulkCopy(m_DatabaseConnection, SqlBulkCopyOptions.KeepIdentity, null))
+                        using (SqlBulkCopy copy = new SqlBulkCopy(m_DatabaseConnection, SqlBulkCopyOptions.KeepIdentity, m_CopyTransaction))
                         {
                             try
                             {

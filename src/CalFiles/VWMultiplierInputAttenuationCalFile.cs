@@ -764,7 +764,7 @@ namespace Agilent.SAPhysics.AlignData.CalFiles
 					// layout, because SqlBulkCopy maps columns by position here.
 					SqlCommand selectCommand = new SqlCommand("SELECT * FROM " + m_InternalTableName, fromDb);
 					SqlDataReader reader = selectCommand.ExecuteReader();
-					using (SqlBulkCopy bulkCopy = new SqlBulkCopy(toDb))
+					using (SqlBulkCopy bulkCopy = new SqlBulkCopy(toDb, SqlBulkCopyOptions.Default, m_CopyTransaction))
 					{
 						try
 						{

@@ -100,6 +100,8 @@ namespace AlignData.Tests
                     Assert.True(double.IsNaN(Cal(local).GetValue(unsaved, 1)));
                     Assert.Equal(5.5, cal.GetValue(High, 5));
                     Assert.Equal(4.5, Cal(local).GetValue(High, 4));
+                    new TailDataCalFile { FileName = "TailDataValues", DatabaseConnection = local }.CopyFrom(master);
+                    Assert.Equal(4.5, Cal(local).GetValue(High, 4));
 
                     cal.Blank();
                     Assert.Null(Cal(local).GetValues(High));

@@ -233,6 +233,7 @@ namespace AlignData.Tests
                 cal[1] = new DoublyFlatnessCalRow(11, 5e9, 1, 2, 3, 4, 0.25, 1);
                 Assert.False(cal.SetRow(3, new DoublyFlatnessCalRow(12, 6e9, 0, 0, 0, 0, 0, 2), false));
                 Assert.True(cal.SetRow(3, new DoublyFlatnessCalRow(12, 6e9, 0, 0, 0, 0, 0, 2), true));
+                Assert.Equal(12.0, cal.GetFreqIndexTable()[Tuple.Create(6e9, 2)].AlignmentTime);
                 Assert.Equal(new[] { 3 }, cal.GetIndicesForFreq(6e9));
                 Assert.Equal(new[] { 1, 2, 3 }, cal.Indices.OrderBy(i => i));
                 cal.Update();

@@ -76,9 +76,21 @@ namespace AlignData.Tests
                 cal.CopyFrom(master);
                 Assert.Equal(new[] { "m" }, Cal(local).Indices);
                 Assert.Equal(new[] { "l=changed", "d=dict", "m=master" }, notified);
+                // A copy that fails part way leaves the table as it was.
+                using (var empty = m_StandIn.NewDatabase())
+                {
+                    Assert.ThrowsAny<Exception>(() => cal.CopyFrom(empty));
+                }
+                Assert.Equal(new[] { "m" }, Cal(local).Indices);
 
                 cal.Blank();
                 Assert.Empty(Cal(local).Indices);
+            }
+
+            using (var strict = m_StandIn.NewTable("CREATE TABLE [Names] ([Key] varchar(500) NOT NULL PRIMARY KEY, [Value] varchar(500) NOT NULL)", "Names", "('k', 'kept')"))
+            {
+                Assert.ThrowsAny<Exception>(() => Cal(strict).CopyFrom(new Dictionary<string, string> { { "x", null } }));
+                Assert.Equal("kept", Cal(strict)["k"]);
             }
         }
     }
@@ -211,6 +223,11 @@ namespace AlignData.Tests
                 Assert.Equal(new[] { "EXT" }, Cal(local).Indices);
                 Assert.Equal(7.0, cal.GetValue("EXT"));
                 Assert.Equal(new[] { "RF=2", "EXT=7" }, notified);
+                using (var empty = m_StandIn.NewDatabase())
+                {
+                    Assert.ThrowsAny<Exception>(() => cal.CopyFrom(empty));
+                }
+                Assert.Equal(new[] { "EXT" }, Cal(local).Indices);
 
                 cal.Blank();
                 Assert.Empty(Cal(local).Indices);

@@ -43,19 +43,20 @@ namespace AlignData.Tests
         }
 
         [Fact]
-        public void ArrayIsFilledByEventsAndReadsPastItsSizeFromTheCalFile()
+        public void ArrayStartsFromTheCalFileFollowsEventsAndReadsPastItsSize()
         {
             using (var connection = Database())
             {
                 var cal = Cal(connection);
                 var view = new CalFileArray(cal, 10);
-                Assert.Equal(0.0, view[1]);
-                cal.DoNotify();
                 Assert.Equal(2.0, view[1]);
+                Assert.True(double.IsNaN(view[5]));
+                cal.SetValue(1, 2.5, false);
+                Assert.Equal(2.5, view[1]);
                 Assert.Equal(12.0, view[12]);
                 view.DisconnectCalFile();
                 cal.SetValue(1, 3.0, false);
-                Assert.Equal(2.0, view[1]);
+                Assert.Equal(2.5, view[1]);
             }
         }
 
@@ -106,12 +107,13 @@ namespace AlignData.Tests
             {
                 var cal = Cal(connection);
                 var view = new CalFileSortedSearchArray(cal, 3);
-                cal.DoNotify();
                 Assert.Equal(3, view.MaxSortSize);
                 Assert.Equal(1, view.BinarySearch(2.0));
                 Assert.Equal(1.5, view.BinarySearchNearestIndex(3.0));
                 Assert.Equal(2, view.BinarySearchNearestIndex(10.0));
                 Assert.Equal(0, view.BinarySearchNearestIndex(-1.0));
+                cal.SetValue(2, double.NaN, false);
+                Assert.Equal(2, view.MaxSortSize);
                 cal.SetValue(1, 0.5, false);
                 Assert.Equal(1, view.MaxSortSize);
                 view.DisconnectCalFile();
