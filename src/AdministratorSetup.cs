@@ -87,7 +87,7 @@ namespace Agilent.SAPhysics.AlignData
                 // First pass only lists the existing entries so the grant can be skipped when the
                 // user already appears.
                 startInfo.Arguments = "-on \"" + path + "\" -ot file -actn list";
-                Process Processcmd = new Process();
+                using Process Processcmd = new Process();
                 Processcmd.StartInfo = startInfo;
                 Processcmd.StartInfo.UseShellExecute = false;
                 Processcmd.StartInfo.CreateNoWindow = true;
@@ -105,7 +105,7 @@ namespace Agilent.SAPhysics.AlignData
                     // Reuses the same startInfo, so the redirect and window settings carry over to
                     // the grant call.
                     startInfo.Arguments = "-on \"" + path + "\" -ot file -actn ace -ace n:" + userName + ";p:full";
-                    Process Processcmd5 = new Process();
+                    using Process Processcmd5 = new Process();
                     Processcmd5.StartInfo = startInfo;
                     Processcmd5.StartInfo.UseShellExecute = false;
                     Processcmd5.StartInfo.CreateNoWindow = true;
@@ -144,10 +144,11 @@ namespace Agilent.SAPhysics.AlignData
                 // Files folder, so a 32-bit instance is found from a 64-bit OS.
                 if (Environment.OSVersion.Version.CompareTo(new Version(6, 1)) >= 0)
                 {
-                    RegistryKey instance32 = RegistryKey.OpenBaseKey(
+                    using RegistryKey instance32 = RegistryKey.OpenBaseKey(
                         RegistryHive.LocalMachine,
                         RegistryView.Registry32);
-                    strSQLPhysics = instance32.OpenSubKey(regSQLLocation).GetValue("SQLPhysics") as string;
+                    using RegistryKey instanceNames = instance32.OpenSubKey(regSQLLocation);
+                    strSQLPhysics = instanceNames.GetValue("SQLPhysics") as string;
                     physicsDatFilePath = Environment.GetFolderPath(Environment.SpecialFolder.ProgramFilesX86) + "\\Microsoft SQL Server\\" + strSQLPhysics + "\\MSSQL\\Data\\";
                 }
                 else
@@ -164,7 +165,7 @@ namespace Agilent.SAPhysics.AlignData
 
                 string serviceName = "MSSQL$SQLPHYSICS";
                 m_Log.Append("Service: " + serviceName + Environment.NewLine);
-                ServiceController serviceController1 = new ServiceController(serviceName);
+                using ServiceController serviceController1 = new ServiceController(serviceName);
 
                 try
                 {

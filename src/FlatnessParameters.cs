@@ -235,10 +235,11 @@ namespace Agilent.SAPhysics.AlignData
 
             if (!AutoFeGainMode)
             {
-                // Manual gain: AutoFeGainMode and AutoFeGain are not compared, and everything else
-                // except FlatnessType is.
+                // Manual gain: AutoFeGain is not compared, and everything else except FlatnessType
+                // is, AutoFeGainMode included, so a manual instance never equals an auto one.
                 retBool =
                     (pQ != null) &&
+                    (AutoFeGainMode == pQ.AutoFeGainMode) &&
                     (EAtten == pQ.EAtten) &&
                     (Preselector == pQ.Preselector) &&
                     (Preamp == pQ.Preamp) &&

@@ -60,6 +60,9 @@ namespace AlignData.Tests
                 Assert.True(keys.TryGetValue(equal, out string found));
                 Assert.Equal(equal.AutoFeGainMode ? "auto" : "manual", found);
             }
+            var switched = new FlatnessParameters(manual) { AutoFeGainMode = true };
+            Assert.False(manual.Equals(switched));
+            Assert.False(switched.Equals(manual));
         }
 
         [Fact]
