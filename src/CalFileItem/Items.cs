@@ -1,5 +1,0 @@
-using Agilent.SAPhysics.AlignData.CalFiles;
-
-namespace Agilent.SAPhysics.AlignData.CalFileItem
-{ 
-}
