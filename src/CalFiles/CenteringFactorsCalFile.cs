@@ -684,7 +684,7 @@ namespace Agilent.SAPhysics.AlignData.CalFiles
             PropertyBuilder pb = tb.DefineProperty(name, System.Reflection.PropertyAttributes.None, fieldType, null);
 
             MethodBuilder setFooMethod = tb.DefineMethod("set_" + name,
-                                                      MethodAttributes.FamANDAssem | MethodAttributes.Family | MethodAttributes.Virtual | MethodAttributes.HideBySig | MethodAttributes.VtableLayoutMask | MethodAttributes.SpecialName,
+                                                      MethodAttributes.Public | MethodAttributes.Virtual | MethodAttributes.HideBySig | MethodAttributes.NewSlot | MethodAttributes.SpecialName,
                                                       typeof(void),
                                                       new Type[] { fieldType });
 
@@ -701,7 +701,7 @@ namespace Agilent.SAPhysics.AlignData.CalFiles
 
 
             MethodBuilder getFooMethod = tb.DefineMethod("get_" + name,
-                                                      MethodAttributes.FamANDAssem | MethodAttributes.Family | MethodAttributes.Virtual | MethodAttributes.HideBySig | MethodAttributes.VtableLayoutMask | MethodAttributes.SpecialName,
+                                                      MethodAttributes.Public | MethodAttributes.Virtual | MethodAttributes.HideBySig | MethodAttributes.NewSlot | MethodAttributes.SpecialName,
                                                       fieldType,
                                                       new Type[] { });
 

@@ -531,9 +531,8 @@ namespace Agilent.SAPhysics.AlignData.CalFiles
 			FieldBuilder fieldBuilder = tb.DefineField("m_" + name, fieldType, FieldAttributes.Private);
 			PropertyBuilder propBuilder = tb.DefineProperty(name, System.Reflection.PropertyAttributes.None, fieldType, null);
 
-			// The Family | FamANDAssem flags combine to Public, and VtableLayoutMask is NewSlot;
 			// Virtual is required so DefineMethodOverride can map the method to the interface.
-			MethodBuilder setPropMthdBldr = tb.DefineMethod("set_" + name, MethodAttributes.Family | MethodAttributes.FamANDAssem | MethodAttributes.HideBySig | MethodAttributes.SpecialName | MethodAttributes.VtableLayoutMask | MethodAttributes.Virtual, typeof(void), new Type[] { fieldType });
+			MethodBuilder setPropMthdBldr = tb.DefineMethod("set_" + name, MethodAttributes.Public | MethodAttributes.HideBySig | MethodAttributes.SpecialName | MethodAttributes.NewSlot | MethodAttributes.Virtual, typeof(void), new Type[] { fieldType });
 			ILGenerator setIl = setPropMthdBldr.GetILGenerator();
 
 			setIl.Emit(OpCodes.Ldarg_0);
@@ -544,7 +543,7 @@ namespace Agilent.SAPhysics.AlignData.CalFiles
 			propBuilder.SetSetMethod(setPropMthdBldr);
 			tb.DefineMethodOverride(setPropMthdBldr, typeof(ICheckSumCalTable).GetMethod("set_" + name));
 
-			MethodBuilder getPropMthdBldr = tb.DefineMethod("get_" + name, MethodAttributes.Family | MethodAttributes.FamANDAssem | MethodAttributes.HideBySig | MethodAttributes.SpecialName | MethodAttributes.VtableLayoutMask | MethodAttributes.Virtual, fieldType, Type.EmptyTypes);
+			MethodBuilder getPropMthdBldr = tb.DefineMethod("get_" + name, MethodAttributes.Public | MethodAttributes.HideBySig | MethodAttributes.SpecialName | MethodAttributes.NewSlot | MethodAttributes.Virtual, fieldType, Type.EmptyTypes);
 			ILGenerator getIl = getPropMthdBldr.GetILGenerator();
 
 			getIl.Emit(OpCodes.Ldarg_0);

@@ -1345,7 +1345,7 @@ namespace Agilent.SAPhysics.AlignData.CalFiles
 			var prop = tb.DefineProperty(name, PropertyAttributes.None, fieldType, null);
 			
 			var setter = tb.DefineMethod("set_" + name,
-	                                              MethodAttributes.FamANDAssem | MethodAttributes.Family | MethodAttributes.Virtual | MethodAttributes.HideBySig | MethodAttributes.VtableLayoutMask | MethodAttributes.SpecialName,
+	                                              MethodAttributes.Public | MethodAttributes.Virtual | MethodAttributes.HideBySig | MethodAttributes.NewSlot | MethodAttributes.SpecialName,
 	                                              typeof(void), new Type[] { fieldType });
 			var setterIL = setter.GetILGenerator();
 			setterIL.Emit(OpCodes.Ldarg_0); // [this]
@@ -1359,7 +1359,7 @@ namespace Agilent.SAPhysics.AlignData.CalFiles
 			tb.DefineMethodOverride(setter, typeof(IHwCapabilitiesCalTable).GetMethod("set_" + name));
 
 			var getter = tb.DefineMethod("get_" + name,
-	                                              MethodAttributes.FamANDAssem | MethodAttributes.Family | MethodAttributes.Virtual | MethodAttributes.HideBySig | MethodAttributes.VtableLayoutMask | MethodAttributes.SpecialName,
+	                                              MethodAttributes.Public | MethodAttributes.Virtual | MethodAttributes.HideBySig | MethodAttributes.NewSlot | MethodAttributes.SpecialName,
 	                                              fieldType, new Type[] { });
 			var getterIL = getter.GetILGenerator();
 			getterIL.Emit(OpCodes.Ldarg_0); // [this]

@@ -871,7 +871,7 @@ namespace Agilent.SAPhysics.AlignData.CalFiles
         /// Creates the property using a Field that has "m_" prepended; e.g. "m_x"
         /// NOTE: because of the way reflection interacts with the dynamic
         /// type builder instance, the methods must be implemented as interfaces
-        /// AND the method MUST have one of the following attributes: PublicSign,NewSlot and Virtual
+        /// AND the method MUST have one of the following attributes: Public, NewSlot and Virtual
         /// </summary>
         /// <param name="tb"></param>
         /// <param name="name"></param>
@@ -886,14 +886,13 @@ namespace Agilent.SAPhysics.AlignData.CalFiles
             PropertyBuilder pb = tb.DefineProperty(name, System.Reflection.PropertyAttributes.None, fieldType, null);
 
             // Virtual and NewSlot are needed so DefineMethodOverride can bind the accessor to
-            // IIntegerCalTable; FamANDAssem|Family combine to the family-or-assembly access bits.
+            // IIntegerCalTable.
             MethodBuilder mbSetValueAccessor = tb.DefineMethod("set_" + name,
             MethodAttributes.HideBySig |
             MethodAttributes.Virtual |
             MethodAttributes.SpecialName |
             MethodAttributes.NewSlot |
-            MethodAttributes.FamANDAssem |
-            MethodAttributes.Family, typeof(void), new Type[] { fieldType });
+            MethodAttributes.Public, typeof(void), new Type[] { fieldType });
 
             ILGenerator ilSetter = mbSetValueAccessor.GetILGenerator();
 
@@ -912,8 +911,7 @@ namespace Agilent.SAPhysics.AlignData.CalFiles
                 MethodAttributes.Virtual |
                 MethodAttributes.SpecialName |
                 MethodAttributes.NewSlot |
-                MethodAttributes.FamANDAssem |
-                MethodAttributes.Family, fieldType, new Type[] { });
+                MethodAttributes.Public, fieldType, new Type[] { });
 
             ILGenerator ilGetter = mbGetValueAccessor.GetILGenerator();
 

@@ -1079,11 +1079,10 @@ namespace Agilent.SAPhysics.AlignData.CalFiles
             //the set property
             MethodBuilder myMethodSetBuilder =
                  tb.DefineMethod("set_" + name,
-                           MethodAttributes.Family |
-                           MethodAttributes.FamANDAssem |
+                           MethodAttributes.Public |
                            MethodAttributes.SpecialName |
                            MethodAttributes.Virtual |
-                           MethodAttributes.VtableLayoutMask |
+                           MethodAttributes.NewSlot |
                            MethodAttributes.HideBySig,
                             typeof(void), new Type[] { fieldType });
             ILGenerator setIL = myMethodSetBuilder.GetILGenerator();
@@ -1105,11 +1104,10 @@ namespace Agilent.SAPhysics.AlignData.CalFiles
 
             MethodBuilder myMethodGetBuilder = tb.DefineMethod(
                  "get_" + name,
-                 MethodAttributes.Family |
-                           MethodAttributes.FamANDAssem |
+                 MethodAttributes.Public |
                            MethodAttributes.SpecialName |
                            MethodAttributes.Virtual |
-                           MethodAttributes.VtableLayoutMask |
+                           MethodAttributes.NewSlot |
                            MethodAttributes.HideBySig,
                  fieldType, new Type[0]);
             ILGenerator getIL = myMethodGetBuilder.GetILGenerator();

@@ -549,7 +549,7 @@ namespace Agilent.SAPhysics.AlignData.CalFiles
             // The accessors are virtual so that they can implement the members of ISourceSelfTestCalTable.
             MethodBuilder setterMethod = tb.DefineMethod(
             "set_" + name,
-            MethodAttributes.Family | MethodAttributes.Virtual | MethodAttributes.SpecialName | MethodAttributes.HideBySig | MethodAttributes.FamANDAssem | MethodAttributes.VtableLayoutMask,
+            MethodAttributes.Public | MethodAttributes.Virtual | MethodAttributes.SpecialName | MethodAttributes.HideBySig | MethodAttributes.NewSlot,
             typeof(void),
             new Type[] { fieldType });
 
@@ -568,7 +568,7 @@ namespace Agilent.SAPhysics.AlignData.CalFiles
 
             MethodBuilder getterMethod = tb.DefineMethod(
                 "get_" + name,
-                MethodAttributes.Family | MethodAttributes.Virtual | MethodAttributes.SpecialName | MethodAttributes.HideBySig | MethodAttributes.FamANDAssem | MethodAttributes.VtableLayoutMask,
+                MethodAttributes.Public | MethodAttributes.Virtual | MethodAttributes.SpecialName | MethodAttributes.HideBySig | MethodAttributes.NewSlot,
                 fieldType,
                 new Type[] { });
 

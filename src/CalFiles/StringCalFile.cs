@@ -678,7 +678,7 @@ namespace Agilent.SAPhysics.AlignData.CalFiles
             PropertyBuilder pb = tb.DefineProperty(name, PropertyAttributes.None, fieldType, null);
 
             MethodBuilder mbs = tb.DefineMethod("set_" + name,
-                                                MethodAttributes.FamANDAssem | MethodAttributes.Family | 
+                                                MethodAttributes.Public | 
                                                 MethodAttributes.HideBySig | MethodAttributes.NewSlot | 
                                                 MethodAttributes.SpecialName | MethodAttributes.Virtual,
                                                 typeof(void), new Type[] { fieldType });
@@ -693,7 +693,7 @@ namespace Agilent.SAPhysics.AlignData.CalFiles
             pb.SetSetMethod(mbs);
 
             MethodBuilder mbg = tb.DefineMethod("get_" + name,
-                                                MethodAttributes.FamANDAssem | MethodAttributes.Family | 
+                                                MethodAttributes.Public | 
                                                 MethodAttributes.HideBySig | MethodAttributes.NewSlot | 
                                                 MethodAttributes.SpecialName | MethodAttributes.Virtual,
                                                 fieldType, new Type[] { });

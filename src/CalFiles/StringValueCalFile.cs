@@ -644,7 +644,7 @@ namespace Agilent.SAPhysics.AlignData.CalFiles
             PropertyBuilder pb = tb.DefineProperty(name, System.Reflection.PropertyAttributes.None, fieldType, null);
             // The accessors must be virtual so they can implement the IStringValueCalTable
             // interface members through DefineMethodOverride.
-            MethodBuilder setMtd = tb.DefineMethod("set_" + name, MethodAttributes.FamANDAssem | MethodAttributes.Family | MethodAttributes.Virtual | MethodAttributes.HideBySig | MethodAttributes.VtableLayoutMask | MethodAttributes.SpecialName, typeof(void), new Type[] { fieldType });
+            MethodBuilder setMtd = tb.DefineMethod("set_" + name, MethodAttributes.Public | MethodAttributes.Virtual | MethodAttributes.HideBySig | MethodAttributes.NewSlot | MethodAttributes.SpecialName, typeof(void), new Type[] { fieldType });
             ILGenerator setMtdGen = setMtd.GetILGenerator();
             setMtdGen.Emit(OpCodes.Ldarg_0);
             setMtdGen.Emit(OpCodes.Ldarg_1);
@@ -653,7 +653,7 @@ namespace Agilent.SAPhysics.AlignData.CalFiles
             pb.SetSetMethod(setMtd);
             tb.DefineMethodOverride(setMtd, typeof(IStringValueCalTable).GetMethod("set_" + name));
 
-            MethodBuilder getMtd = tb.DefineMethod("get_" + name, MethodAttributes.FamANDAssem | MethodAttributes.Family | MethodAttributes.Virtual | MethodAttributes.HideBySig | MethodAttributes.VtableLayoutMask | MethodAttributes.SpecialName, fieldType, new Type[] { });
+            MethodBuilder getMtd = tb.DefineMethod("get_" + name, MethodAttributes.Public | MethodAttributes.Virtual | MethodAttributes.HideBySig | MethodAttributes.NewSlot | MethodAttributes.SpecialName, fieldType, new Type[] { });
             ILGenerator getMtdGen = getMtd.GetILGenerator();
             getMtdGen.Emit(OpCodes.Ldarg_0);
             getMtdGen.Emit(OpCodes.Ldfld, fb);

@@ -907,9 +907,9 @@ namespace Agilent.SAPhysics.AlignData.CalFiles
 
 			// Define the set method for the property and relabel setter as virtual.
 			var columnTableSetMethodBuilder = tb.DefineMethod("set_" + name,
-				MethodAttributes.Family | MethodAttributes.FamANDAssem |
+				MethodAttributes.Public |
 				MethodAttributes.HideBySig | MethodAttributes.SpecialName |
-				MethodAttributes.Virtual | MethodAttributes.VtableLayoutMask,
+				MethodAttributes.Virtual | MethodAttributes.NewSlot,
 				typeof(void), new[] { fieldType });
 			var ilGen = columnTableSetMethodBuilder.GetILGenerator();
 			ilGen.Emit(OpCodes.Ldarg_0);
@@ -923,9 +923,9 @@ namespace Agilent.SAPhysics.AlignData.CalFiles
 
 			// Define the get method for the property and relabel getter as virtual.
 			var columnTableGetMethodBuilder = tb.DefineMethod("get_" + name,
-				MethodAttributes.Family | MethodAttributes.FamANDAssem |
+				MethodAttributes.Public |
 				MethodAttributes.HideBySig | MethodAttributes.SpecialName |
-				MethodAttributes.Virtual | MethodAttributes.VtableLayoutMask,
+				MethodAttributes.Virtual | MethodAttributes.NewSlot,
 				fieldType, new Type[] { });
 			ilGen = columnTableGetMethodBuilder.GetILGenerator();
 			ilGen.Emit(OpCodes.Ldarg_0);
