@@ -629,7 +629,7 @@ namespace Agilent.SAPhysics.AlignData.CalFiles
                 // written by the next submit.
                 ClearPendingAdds();
                 // refresh(overwriteall, tableobject)
-                m_dataBase.Refresh(RefreshMode.OverwriteCurrentValues, (System.Collections.IEnumerable)(m_dataBase.GetTable(m_GenCalTableType)));
+                m_dataBase.Refresh(RefreshMode.OverwriteCurrentValues, m_dataBase.GetTable(m_GenCalTableType));
             }
         }
 

@@ -183,10 +183,10 @@ namespace Agilent.SAPhysics.AlignData.CalFiles
 				switch (col)
 				{
 				    case HwCapabilitiesColumn.MinFreq:
-						row.MinFreq = (double)value;
+						row.MinFreq = value;
 						break;
 					case HwCapabilitiesColumn.MaxFreq:
-						row.MaxFreq = (double)value;
+						row.MaxFreq = value;
 						break;
 					case HwCapabilitiesColumn.RFPreamp:
 						// Any value other than exactly 0 becomes true, including NaN and
@@ -197,58 +197,58 @@ namespace Agilent.SAPhysics.AlignData.CalFiles
 						row.UWPreamp = (value == 0 ? false : true );
 						break;
 					case HwCapabilitiesColumn.MinMechAtten:
-						row.MinMechAtten = (double)value;
+						row.MinMechAtten = value;
 						break;
 					case HwCapabilitiesColumn.MaxMechAtten:
-						row.MaxMechAtten = (double)value;
+						row.MaxMechAtten = value;
 						break;
 					case HwCapabilitiesColumn.MechAttenStep:
-						row.MechAttenStep = (double)value;
+						row.MechAttenStep = value;
 						break;
 					case HwCapabilitiesColumn.MaxRFInputLevel:
-						row.MaxRFInputLevel = (double)value;
+						row.MaxRFInputLevel = value;
 						break;
 					case HwCapabilitiesColumn.MinExtRefFreq:
-						row.MinExtRefFreq = (double)value;
+						row.MinExtRefFreq = value;
 						break;
 					case HwCapabilitiesColumn.MaxExtRefFreq:
-						row.MaxExtRefFreq = (double)value;
+						row.MaxExtRefFreq = value;
 						break;
 					case HwCapabilitiesColumn.EAtten:
 						row.EAtten = (value == 0 ? false : true );
 						break;
 					case HwCapabilitiesColumn.EAttenMaxFreq:
-						row.EAttenMaxFreq = (double)value;
+						row.EAttenMaxFreq = value;
 						break;
 					case HwCapabilitiesColumn.MinEAtten:
-						row.MinEAtten = (double)value;
+						row.MinEAtten = value;
 						break;
 					case HwCapabilitiesColumn.MaxEAtten:
-						row.MaxEAtten = (double)value;
+						row.MaxEAtten = value;
 						break;
 					case HwCapabilitiesColumn.EAttenStep:
-						row.EAttenStep = (double)value;
+						row.EAttenStep = value;
 						break;
 					case HwCapabilitiesColumn.MaxIFBW:
-						row.MaxIFBW = (double)value;
+						row.MaxIFBW = value;
 						break;
 					case HwCapabilitiesColumn.MinIFBW:
-						row.MinIFBW = (double)value;
+						row.MinIFBW = value;
 						break;
 					case HwCapabilitiesColumn.RFPreampMaxFreq:
-						row.RFPreampMaxFreq = (double)value;
+						row.RFPreampMaxFreq = value;
 						break;
 					case HwCapabilitiesColumn.UWPreampMaxFreq:
-						row.UWPreampMaxFreq = (double)value;
+						row.UWPreampMaxFreq = value;
 						break;
 					case HwCapabilitiesColumn.BBIQHwEnabled:
 						row.BBIQHwEnabled = (value == 0 ? false : true );
 						break;
 					case HwCapabilitiesColumn.MaxBBIQ1ChBW:
-						row.MaxBBIQ1ChBW = (double)value;
+						row.MaxBBIQ1ChBW = value;
 						break;
 					case HwCapabilitiesColumn.MinBBIQ1ChBW:
-						row.MinBBIQ1ChBW = (double)value;						
+						row.MinBBIQ1ChBW = value;						
 						break;
 					case HwCapabilitiesColumn.LowBandSwitchBypass:
 						row.LowBandSwitchBypass = (value == 0 ? false : true);
@@ -260,10 +260,10 @@ namespace Agilent.SAPhysics.AlignData.CalFiles
 						row.InternalTGRFOn = (value == 0 ? false : true);
 						break;
 					case HwCapabilitiesColumn.MinInternalTGOutputLevel:
-						row.MinInternalTGOutputLevel = (double)value;
+						row.MinInternalTGOutputLevel = value;
 						break;
 					case HwCapabilitiesColumn.MaxInternalTGOutputLevel:
-						row.MaxInternalTGOutputLevel = (double)value;
+						row.MaxInternalTGOutputLevel = value;
 						break;
 					case HwCapabilitiesColumn.MinInternalTGAtten:
 						// The cast truncates toward zero, so 2.9 stores 2 and -2.9 stores -2. A
@@ -275,16 +275,16 @@ namespace Agilent.SAPhysics.AlignData.CalFiles
 						row.MaxInternalTGAtten = (int)value;
 						break;
 					case HwCapabilitiesColumn.MinInternalTGFreq:
-						row.MinInternalTGFreq = (double)value;
+						row.MinInternalTGFreq = value;
 						break;
 					case HwCapabilitiesColumn.MaxInternalTGFreq:
-						row.MaxInternalTGFreq = (double)value;
+						row.MaxInternalTGFreq = value;
 						break;
 					case HwCapabilitiesColumn.MinInternalTGSweepTime:
-						row.MinInternalTGSweepTime = (double)value;
+						row.MinInternalTGSweepTime = value;
 						break;
 					case HwCapabilitiesColumn.MaxInternalTGSweepTime:
-						row.MaxInternalTGSweepTime = (double)value;
+						row.MaxInternalTGSweepTime = value;
 						break;
 					case HwCapabilitiesColumn.MinInternalTGDACValue:
 						row.MinInternalTGDACValue = (int)value;
@@ -293,19 +293,19 @@ namespace Agilent.SAPhysics.AlignData.CalFiles
 						row.MaxInternalTGDACValue = (int)value;
 						break;
 					case HwCapabilitiesColumn.MaxRFPreselFreq:
-						row.MaxRFPreselFreq = (double)value;
+						row.MaxRFPreselFreq = value;
 						break;
 					case HwCapabilitiesColumn.TGCutOffPoint:
-						row.TGCutOffPoint = (double)value;
+						row.TGCutOffPoint = value;
 						break;
 					case HwCapabilitiesColumn.LOOverSweptLimitFreq:
-						row.LOOverSweptLimitFreq = (double)value;
+						row.LOOverSweptLimitFreq = value;
 						break;
 					case HwCapabilitiesColumn.RFPreampMinFreq:
-						row.RFPreampMinFreq = (double)value;
+						row.RFPreampMinFreq = value;
 						break;
 					case HwCapabilitiesColumn.RFPreampRFPreselMinFreq:
-						row.RFPreampRFPreselMinFreq = (double)value;
+						row.RFPreampRFPreselMinFreq = value;
 						break;
 
 					case HwCapabilitiesColumn.IsTuneAndListenSupported:

@@ -98,13 +98,13 @@ namespace Agilent.SAPhysics.AlignData.CalFiles
 					{
 						coeffs = new ProbeCorrectionFilterCoeffsValue();      
 						probeRow.ProbeCorrectionFilterCoeffsValues.Add(coeffs);
-						coeffs.Index = (int)index;
+						coeffs.Index = index;
 					}
 					else
 					{
 						coeffs = seq.First();  
 					}
-					coeffs.Value = (double)value;
+					coeffs.Value = value;
 					found = true;
 				}
 				else
@@ -938,7 +938,7 @@ namespace Agilent.SAPhysics.AlignData.CalFiles
 					probeRow.ProbeID = parameters.ProbeId;
 					probeRow.ProbeModel = parameters.ProbeModel;
 					probeRow.ProbeSerialNumber = parameters.ProbeSerialNumber;
-					probeRow.InputPort = (int)parameters.InputPort;
+					probeRow.InputPort = parameters.InputPort;
 					m_Context.ProbeRows.AddObject(probeRow);
 				}
 			}

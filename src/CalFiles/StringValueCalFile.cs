@@ -222,7 +222,7 @@ namespace Agilent.SAPhysics.AlignData.CalFiles
             // for the index.
             if (returnVal == null && m_pendingAdds.ContainsKey(index))
             {
-                returnVal = (string)m_pendingAdds[index];
+                returnVal = m_pendingAdds[index];
             }
 
             return returnVal;

@@ -562,7 +562,7 @@ namespace Agilent.SAPhysics.AlignData.CalFiles
 			{		
 				// Only the first matching row is used; Index is the primary key of the generated
 				// type, so at most one row is expected.
-				foreach (T calFile in GetCompiledQuery<T>()((DataContext)m_dataBase, index))
+				foreach (T calFile in GetCompiledQuery<T>()(m_dataBase, index))
 				{
 					retVal = new CalRow(calFile.LO_Harmonic, calFile.VCO_Harmonic, calFile.LOBand, calFile.RFBand,
 						calFile.MaximumSweepRateSLN, calFile.MaximumSweepRateSLW, calFile.VCOBand, calFile.LO_Multiplier

@@ -672,7 +672,7 @@ namespace Agilent.SAPhysics.AlignData.CalFiles
 					// The stored row is edited in place on the entity tracked by m_dataBase.
 					// Nothing is submitted here, so the change reaches the table only when the
 					// context is submitted.
-					valueRow.CopyTo(result as IVWMultiplierInputAttenuationCalTable);
+					valueRow.CopyTo(result);
 					valueFound = true;
 					break;
 				}
@@ -717,8 +717,8 @@ namespace Agilent.SAPhysics.AlignData.CalFiles
 				{
                     T temp = new T();
 					temp.Index = addRow.Key;
-					addRow.Value.CopyTo(temp as IVWMultiplierInputAttenuationCalTable);
-					calTable.InsertOnSubmit(temp as T);
+					addRow.Value.CopyTo(temp);
+					calTable.InsertOnSubmit(temp);
 				}
 				m_pendingAdds.Clear();
 			}
@@ -741,8 +741,8 @@ namespace Agilent.SAPhysics.AlignData.CalFiles
 				{
 					T temp = new T();
 					temp.Index = copyRow.Key;
-					copyRow.Value.CopyTo(temp as IVWMultiplierInputAttenuationCalTable);
-					calTable.InsertOnSubmit(temp as T);
+					copyRow.Value.CopyTo(temp);
+					calTable.InsertOnSubmit(temp);
 				}
 				SafeSubmit();
 			}
