@@ -275,7 +275,6 @@ namespace Agilent.SAPhysics.AlignData.CalFiles
         {
             bool retVal = false;
 
-            Table<T> tmpTable = m_dataBase.GetTable<T>();
             lock (m_DatabaseConnection)
             {
                 foreach (T calFile in GetCompiledQuery<T>().Invoke(m_dataBase, index))

@@ -65,7 +65,6 @@ namespace Agilent.SAPhysics.AlignData.CalFiles
         /// </summary>
         public double BinarySearchNearestIndex(double value)
         {
-            double retIndex = 0;
             int i = BinarySearch(value);
             if (i < 0)
             {
@@ -82,22 +81,19 @@ namespace Agilent.SAPhysics.AlignData.CalFiles
                 }
                 else
                 {
-                    int x1 = 0;
-                    double percentX = 0;
-                    x1 = i - 1;
+                    int x1 = i - 1;
                     double y1 = m_cache[x1];
                     double divisor = m_cache[i] - y1;
                     double dividend = value - y1;
                     // Ascending values make divisor nonzero; the zero guard falls back to the
                     // upper index.
-                    percentX = divisor != 0 ? dividend / divisor : 1;
+                    double percentX = divisor != 0 ? dividend / divisor : 1;
                     return x1 + percentX;
                 }
             }
             else
             {
-                retIndex = i;
-                return retIndex;
+                return i;
             }
         }
 

@@ -369,8 +369,6 @@ namespace Agilent.SAPhysics.AlignData.CalFiles
         {
             bool success = false;
  
-            var table = m_dataBase.GetTable<T>();
-
             lock (m_DatabaseConnection)
             {
                 // Assigning to the tracked entity only marks it changed in the DataContext. The

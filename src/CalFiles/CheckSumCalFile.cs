@@ -268,7 +268,6 @@ namespace Agilent.SAPhysics.AlignData.CalFiles
 		private Boolean SetFileRow<T>(Int32 index, CalRow valueRow, Boolean addRow) where T : class, ICheckSumCalTable, new()
 		{
 			Boolean foundIt = false;
-			Table<T> dataBase = m_dataBase.GetTable<T>();
 			lock (m_DatabaseConnection)
 			{
                 foreach (T queryResult in GetCompiledQuery<T>().Invoke(m_dataBase, index))

@@ -250,7 +250,6 @@ namespace Agilent.SAPhysics.AlignData.CalFiles
             bool updated = false;
             // The database is searched first, then the pending rows, and only if both miss and
             // addRow is true is a new pending row made; each success raises ItemChanged.
-            System.Data.Linq.Table<DDSStandardSpurDataCalTable> calTbl = m_dataBase.GetTable<DDSStandardSpurDataCalTable>();
 
             lock (this.m_DatabaseConnection)
             {
@@ -361,8 +360,6 @@ namespace Agilent.SAPhysics.AlignData.CalFiles
                     // Existing rows are deleted and submitted before the bulk copy, so copied rows
                     // do not clash with old keys.
                     SafeSubmit();
-
-                    SqlConnection connection = this.m_DatabaseConnection;
 
                     // The source table must have the same name and column layout as this one,
                     // since SqlBulkCopy maps columns by position by default.

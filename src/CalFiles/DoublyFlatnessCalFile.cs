@@ -423,8 +423,6 @@ namespace Agilent.SAPhysics.AlignData.CalFiles
         private bool SetFileRow(int index, DoublyFlatnessCalRow valueRow, bool addRow)
         {
             bool rowFound = false;
-            // Fetched but never used. The rows edited below come from the compiled query.
-            var calFile = m_dataBase.GetTable<DoublyFlatnessCalTable>();
             lock (this.m_DatabaseConnection)
             {
                 //Retreive the value from the database

@@ -665,7 +665,6 @@ namespace Agilent.SAPhysics.AlignData.CalFiles
 		private bool SetRow<T>(String index, HwCapabilitiesRow row, bool addRow) where T : class, IHwCapabilitiesCalTable, new()
 		{
 			bool rowFound = false;
-			var calFile = m_dataBase.GetTable<T>();
 			lock (m_DatabaseConnection) 
 			{
 				var theResult = GetCompiledQuery<T>().Invoke(m_dataBase, index);
@@ -949,7 +948,6 @@ namespace Agilent.SAPhysics.AlignData.CalFiles
 		private void NotifyAll<T>() where T : class, IHwCapabilitiesCalTable, new()
 		{
 			Initialize();
-			var calFile = m_dataBase.GetTable<T>();
 			List<T> theResult;
 			lock (m_DatabaseConnection) 
 			{

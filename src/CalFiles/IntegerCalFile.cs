@@ -471,8 +471,6 @@ namespace Agilent.SAPhysics.AlignData.CalFiles
             where T : class, IIntegerCalTable, new()
         {
             bool found = false;
-            // The return value is not used; the call only touches the table before the query runs.
-            m_dataBase.GetTable<T>();
             lock (m_DatabaseConnection)
             {
                 foreach (T calFileRow in GetCompiledQuery<T>()(m_dataBase, index))

@@ -642,7 +642,6 @@ namespace Agilent.SAPhysics.AlignData.CalFiles
         private bool SetFileRow<T>(int index, MixerRow valueRow, bool addRow) where T : class, IMixerCalTable, new()
         {            
             bool foundSetValue = false;
-            m_dataBase.GetTable<T>();
 
             lock (m_DatabaseConnection)
             {

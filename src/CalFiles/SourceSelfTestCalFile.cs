@@ -285,7 +285,6 @@ namespace Agilent.SAPhysics.AlignData.CalFiles
         {
             
             bool itemChanged = false;
-            Table<T> dataTable = m_dataBase.GetTable<T>();
 
             lock (this.m_DatabaseConnection)
             {

@@ -351,8 +351,6 @@ namespace Agilent.SAPhysics.AlignData.CalFiles
         {
             bool retVal = false;
 
-            Table<T> calTable = m_dataBase.GetTable<T>();
-
             lock (m_DatabaseConnection)
             {
                 foreach (T calFile in GetCompiledQuery<T>()(m_dataBase, index))

@@ -323,8 +323,6 @@ namespace Agilent.SAPhysics.AlignData.CalFiles
         /// <returns></returns>
         private bool SetFileValue<T>(string index, double value, bool addRow) where T : class, IStringIndexedCalTable, new()
         {
-            // Open the database;
-            Table<T> statusTable = m_dataBase.GetTable<T>();
 
             // Changes to an existing row are only tracked by the DataContext here. They reach the
             // database only when SubmitChanges is called elsewhere.

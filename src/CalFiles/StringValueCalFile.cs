@@ -233,8 +233,6 @@ namespace Agilent.SAPhysics.AlignData.CalFiles
 
             bool returnVal = false;
 
-            Table<T> table = m_dataBase.GetTable<T>();
-
             lock (m_DatabaseConnection)
             {
                 // This changes the tracked entity only. Nothing is written to the database until

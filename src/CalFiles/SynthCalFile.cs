@@ -595,7 +595,6 @@ namespace Agilent.SAPhysics.AlignData.CalFiles
 			where T : class, ISynthCalTable, new()
 		{
 			bool retVal = false;
-			System.Data.Linq.Table<T> tabl = m_dataBase.GetTable<T>();
 
 			lock (m_DatabaseConnection)
 			{

@@ -664,7 +664,6 @@ namespace Agilent.SAPhysics.AlignData.CalFiles
 		private bool SetFileRow<T>(int index, VWMultiplierInputAttenuationRow valueRow, bool addRow) where T : class, IVWMultiplierInputAttenuationCalTable, new() 
 		{	
 			bool valueFound = false;
-            Table<T> calFileTable = m_dataBase.GetTable<T>();
 			lock (m_DatabaseConnection)
 			{
 				foreach (T result in GetCompiledQuery<T>()(m_dataBase, index))
