@@ -87,16 +87,16 @@ namespace Agilent.SAPhysics.AlignData
                 // First pass only lists the existing entries so the grant can be skipped when the
                 // user already appears.
                 startInfo.Arguments = "-on \"" + path + "\" -ot file -actn list";
-                using Process Processcmd = new Process();
-                Processcmd.StartInfo = startInfo;
-                Processcmd.StartInfo.UseShellExecute = false;
-                Processcmd.StartInfo.CreateNoWindow = true;
-                Processcmd.StartInfo.RedirectStandardOutput = true;
-                Processcmd.Start();
+                using Process listProcess = new Process();
+                listProcess.StartInfo = startInfo;
+                listProcess.StartInfo.UseShellExecute = false;
+                listProcess.StartInfo.CreateNoWindow = true;
+                listProcess.StartInfo.RedirectStandardOutput = true;
+                listProcess.Start();
                 // Output must be read to the end before WaitForExit, or a full pipe could block
                 // the child process.
-                String output = Processcmd.StandardOutput.ReadToEnd();
-                Processcmd.WaitForExit();
+                String output = listProcess.StandardOutput.ReadToEnd();
+                listProcess.WaitForExit();
 
                 // Substring match on the listing; any entry containing the group name counts as
                 // already present.
@@ -105,14 +105,14 @@ namespace Agilent.SAPhysics.AlignData
                     // Reuses the same startInfo, so the redirect and window settings carry over to
                     // the grant call.
                     startInfo.Arguments = "-on \"" + path + "\" -ot file -actn ace -ace n:" + userName + ";p:full";
-                    using Process Processcmd5 = new Process();
-                    Processcmd5.StartInfo = startInfo;
-                    Processcmd5.StartInfo.UseShellExecute = false;
-                    Processcmd5.StartInfo.CreateNoWindow = true;
-                    Processcmd5.StartInfo.RedirectStandardOutput = true;
-                    Processcmd5.Start();
-                    Processcmd5.StandardOutput.ReadToEnd();
-                    Processcmd5.WaitForExit();
+                    using Process grantProcess = new Process();
+                    grantProcess.StartInfo = startInfo;
+                    grantProcess.StartInfo.UseShellExecute = false;
+                    grantProcess.StartInfo.CreateNoWindow = true;
+                    grantProcess.StartInfo.RedirectStandardOutput = true;
+                    grantProcess.Start();
+                    grantProcess.StandardOutput.ReadToEnd();
+                    grantProcess.WaitForExit();
                     // True is returned once the grant command has run, regardless of its exit
                     // code.
                     return true;
@@ -165,41 +165,41 @@ namespace Agilent.SAPhysics.AlignData
 
                 string serviceName = "MSSQL$SQLPHYSICS";
                 m_Log.Append("Service: " + serviceName + Environment.NewLine);
-                using ServiceController serviceController1 = new ServiceController(serviceName);
+                using ServiceController serviceController = new ServiceController(serviceName);
 
                 try
                 {
                     // Reading Status forces a lookup; a missing service throws here instead of
                     // later.
-                    serviceController1.Status.ToString(); //service exists, else exception thrown
+                    serviceController.Status.ToString(); //service exists, else exception thrown
                 }
-                catch (System.Exception System_Exception1)
+                catch (System.Exception exception)
                 {
-                    m_Log.Append("Service not found. It is probably not installed. [exception=" + System_Exception1.Message.ToString() + "]" + Environment.NewLine);
+                    m_Log.Append("Service not found. It is probably not installed. [exception=" + exception.Message + "]" + Environment.NewLine);
                     return;
                 }
 
                 // Stop-pending is treated like stopped so the service is brought back up.
-                if ((serviceController1.Status.Equals(ServiceControllerStatus.Stopped) | serviceController1.Status.Equals(ServiceControllerStatus.StopPending)))
+                if ((serviceController.Status.Equals(ServiceControllerStatus.Stopped) | serviceController.Status.Equals(ServiceControllerStatus.StopPending)))
                 {
                     try
                     {
                         m_Log.Append("Starting the service..." + Environment.NewLine);
-                        serviceController1.Start();
+                        serviceController.Start();
                         // Waits with no timeout; a service that never reaches Running blocks this
                         // call.
-                        serviceController1.WaitForStatus(ServiceControllerStatus.Running);
-                        m_Log.Append("The service is now " + serviceController1.Status.ToString() + Environment.NewLine);
+                        serviceController.WaitForStatus(ServiceControllerStatus.Running);
+                        m_Log.Append("The service is now " + serviceController.Status.ToString() + Environment.NewLine);
                     }
-                    catch (System.Exception System_Exception1) //start the server
+                    catch (System.Exception exception) //start the server
                     {
-                        m_Log.Append("Error in starting the service: " + System_Exception1.Message.ToString() + Environment.NewLine);
+                        m_Log.Append("Error in starting the service: " + exception.Message + Environment.NewLine);
                     }
                 }
             } //try
-            catch (System.Exception System_Exception1)
+            catch (System.Exception exception)
             {
-                m_Log.Append(System_Exception1.ToString());
+                m_Log.Append(exception.ToString());
             }
         }
 
@@ -230,30 +230,30 @@ namespace Agilent.SAPhysics.AlignData
                 {
                     m_Log.Append("They don't match so add and drop the server with the new MachineName" + Environment.NewLine);
 
-                    SqlCommand command2 = conn.CreateCommand();
+                    SqlCommand serverCommand = conn.CreateCommand();
                     // The old name must be dropped before the new one is added as the local
                     // server.
-                    command2.CommandText = "EXEC sp_dropserver @server";
+                    serverCommand.CommandText = "EXEC sp_dropserver @server";
                     // The instance suffix is fixed rather than taken from @@SERVERNAME.
-                    command2.Parameters.AddWithValue("@server", serverPCName + @"\sqlphysics");
-                    command2.ExecuteNonQuery();
-                    command2.Parameters.Clear();
-                    command2.CommandText = "EXEC sp_addserver @server, 'local'";
-                    command2.Parameters.AddWithValue("@server", Environment.MachineName + @"\sqlphysics");
-                    command2.ExecuteNonQuery();
+                    serverCommand.Parameters.AddWithValue("@server", serverPCName + @"\sqlphysics");
+                    serverCommand.ExecuteNonQuery();
+                    serverCommand.Parameters.Clear();
+                    serverCommand.CommandText = "EXEC sp_addserver @server, 'local'";
+                    serverCommand.Parameters.AddWithValue("@server", Environment.MachineName + @"\sqlphysics");
+                    serverCommand.ExecuteNonQuery();
 
                     //restart the service so that we don't have issues with existing connections
-                    ServiceController serviceController1 = new ServiceController("MSSQL$SQLPHYSICS");
-                    serviceController1.Stop();
-                    serviceController1.WaitForStatus(ServiceControllerStatus.Stopped);
-                    serviceController1.Start();
-                    serviceController1.WaitForStatus(ServiceControllerStatus.Running);
+                    ServiceController serviceController = new ServiceController("MSSQL$SQLPHYSICS");
+                    serviceController.Stop();
+                    serviceController.WaitForStatus(ServiceControllerStatus.Stopped);
+                    serviceController.Start();
+                    serviceController.WaitForStatus(ServiceControllerStatus.Running);
                 }
 
             } //try
-            catch (System.Exception System_Exception1)
+            catch (System.Exception exception)
             {
-                m_Log.Append("Exception comparing server name with Machine Name [exception=" + System_Exception1.Message.ToString() + "]" + Environment.NewLine);
+                m_Log.Append("Exception comparing server name with Machine Name [exception=" + exception.Message + "]" + Environment.NewLine);
             }
         }
 

@@ -681,37 +681,37 @@ namespace Agilent.SAPhysics.AlignData.CalFiles
 
             PropertyBuilder pb = tb.DefineProperty(name, System.Reflection.PropertyAttributes.None, fieldType, null);
 
-            MethodBuilder setFooMethod = tb.DefineMethod("set_" + name,
+            MethodBuilder setMethod = tb.DefineMethod("set_" + name,
                                                       MethodAttributes.Public | MethodAttributes.Virtual | MethodAttributes.HideBySig | MethodAttributes.NewSlot | MethodAttributes.SpecialName,
                                                       typeof(void),
                                                       new Type[] { fieldType });
 
-            ILGenerator setFooMethodBuilder = setFooMethod.GetILGenerator();
+            ILGenerator setGenerator = setMethod.GetILGenerator();
 
-            setFooMethodBuilder.Emit(OpCodes.Ldarg_0);
-            setFooMethodBuilder.Emit(OpCodes.Ldarg_1);
-            setFooMethodBuilder.Emit(OpCodes.Stfld, fb);
-            setFooMethodBuilder.Emit(OpCodes.Ret);
+            setGenerator.Emit(OpCodes.Ldarg_0);
+            setGenerator.Emit(OpCodes.Ldarg_1);
+            setGenerator.Emit(OpCodes.Stfld, fb);
+            setGenerator.Emit(OpCodes.Ret);
 
-            pb.SetSetMethod(setFooMethod);
+            pb.SetSetMethod(setMethod);
 
-            tb.DefineMethodOverride(setFooMethod, typeof(ICenteringFactorsCalTable).GetMethod("set_" + name));
+            tb.DefineMethodOverride(setMethod, typeof(ICenteringFactorsCalTable).GetMethod("set_" + name));
 
 
-            MethodBuilder getFooMethod = tb.DefineMethod("get_" + name,
+            MethodBuilder getMethod = tb.DefineMethod("get_" + name,
                                                       MethodAttributes.Public | MethodAttributes.Virtual | MethodAttributes.HideBySig | MethodAttributes.NewSlot | MethodAttributes.SpecialName,
                                                       fieldType,
                                                       new Type[] { });
 
-            ILGenerator getFooMethodBuilder = getFooMethod.GetILGenerator();
+            ILGenerator getGenerator = getMethod.GetILGenerator();
 
-            getFooMethodBuilder.Emit(OpCodes.Ldarg_0);
-            getFooMethodBuilder.Emit(OpCodes.Ldfld, fb);
-            getFooMethodBuilder.Emit(OpCodes.Ret);
+            getGenerator.Emit(OpCodes.Ldarg_0);
+            getGenerator.Emit(OpCodes.Ldfld, fb);
+            getGenerator.Emit(OpCodes.Ret);
 
-            pb.SetGetMethod(getFooMethod);
+            pb.SetGetMethod(getMethod);
 
-            tb.DefineMethodOverride(getFooMethod, typeof(ICenteringFactorsCalTable).GetMethod("get_" + name));
+            tb.DefineMethodOverride(getMethod, typeof(ICenteringFactorsCalTable).GetMethod("get_" + name));
 
             return pb;
 

@@ -203,12 +203,12 @@ namespace Agilent.SAPhysics.AlignData.CalFiles
 			// while T is the same type, and Copy clears it when it replaces the context.
 			if (m_compiledGetValueQuery == null)
 			{
-				var parm1 = Expression.Parameter(typeof(DataContext), "db");
-				var parm2 = Expression.Parameter(typeof(Int32), "selectIndex");
+				var dbParam = Expression.Parameter(typeof(DataContext), "db");
+				var selectIndexParam = Expression.Parameter(typeof(Int32), "selectIndex");
 
 				// Picks the Queryable.Where overload that takes Expression<Func<T,bool>>, skipping
 				// the one that also passes an index, so Single finds exactly one match.
-				MethodInfo whereExpr = typeof(System.Linq.Queryable).GetMethods(BindingFlags.Public | BindingFlags.Static | BindingFlags.DeclaredOnly)
+				MethodInfo whereMethod = typeof(System.Linq.Queryable).GetMethods(BindingFlags.Public | BindingFlags.Static | BindingFlags.DeclaredOnly)
 .Where(m1 => m1.Name == "Where"
 					&& m1.IsGenericMethodDefinition == true
 					&& m1.IsStatic == true
@@ -217,20 +217,20 @@ namespace Agilent.SAPhysics.AlignData.CalFiles
 					&& m1.ReturnType == (typeof(IQueryable<>).MakeGenericType(m1.GetGenericArguments()[0]))
 					&& (m1.GetParameters().Select(p1 => p1.ParameterType)).SequenceEqual(new Type[] { typeof(IQueryable<>).MakeGenericType(m1.GetGenericArguments()[0]), typeof(Expression<>).MakeGenericType(typeof(Func<,>).MakeGenericType(m1.GetGenericArguments()[0], typeof(bool))) })).Single().MakeGenericMethod(typeof(T));
 
-				var parm3 = Expression.Parameter(typeof(T), "calFile");
+				var rowParam = Expression.Parameter(typeof(T), "calFile");
 
 				// Builds db => db.GetTable<T>().Where(calFile =>
 				// calFile.CalIndex.Equals(selectIndex)) because T is only known at run time.
-				var whereMethod = Expression.Call(whereExpr, new Expression[] { Expression.Call(parm1, typeof(DataContext).GetMethods(BindingFlags.Public | BindingFlags.Instance | BindingFlags.DeclaredOnly)
+				var whereCall = Expression.Call(whereMethod, new Expression[] { Expression.Call(dbParam, typeof(DataContext).GetMethods(BindingFlags.Public | BindingFlags.Instance | BindingFlags.DeclaredOnly)
 .Where(m1 => m1.Name == "GetTable"
 									&& m1.IsGenericMethodDefinition == true
 									&& m1.IsStatic == false
 									&& m1.GetGenericArguments().Length == 1
 									&& m1.GetParameters().Length == 0
 									&& m1.ReturnType == (typeof(Table<>).MakeGenericType(m1.GetGenericArguments()[0]))
-									&& (m1.GetParameters().Select(p1 => p1.ParameterType)).SequenceEqual(new Type[] { })).Single().MakeGenericMethod(typeof(T))), Expression.Quote(Expression.Lambda(Expression.Call(Expression.Property(parm3, typeof(ICheckSumCalTable).GetMethod("get_CalIndex", new Type[] { })), (typeof(Int32).GetMethod("Equals", new Type[] { typeof(Int32) })), parm2), new ParameterExpression[]{parm3})) });;
+									&& (m1.GetParameters().Select(p1 => p1.ParameterType)).SequenceEqual(new Type[] { })).Single().MakeGenericMethod(typeof(T))), Expression.Quote(Expression.Lambda(Expression.Call(Expression.Property(rowParam, typeof(ICheckSumCalTable).GetMethod("get_CalIndex", new Type[] { })), (typeof(Int32).GetMethod("Equals", new Type[] { typeof(Int32) })), selectIndexParam), new ParameterExpression[]{rowParam})) });
 
-				m_compiledGetValueQuery = CompiledQuery.Compile<DataContext, Int32, IQueryable<T>>(Expression.Lambda<Func<DataContext, Int32, IQueryable<T>>>(whereMethod, new ParameterExpression[] { parm1, parm2 }));
+				m_compiledGetValueQuery = CompiledQuery.Compile<DataContext, Int32, IQueryable<T>>(Expression.Lambda<Func<DataContext, Int32, IQueryable<T>>>(whereCall, new ParameterExpression[] { dbParam, selectIndexParam }));
 				return (Func<DataContext, Int32, IQueryable<T>>)m_compiledGetValueQuery;
 			}
 			return (Func<DataContext, Int32, IQueryable<T>>)m_compiledGetValueQuery;
@@ -468,12 +468,12 @@ namespace Agilent.SAPhysics.AlignData.CalFiles
             TypeBuilder tb = mb.DefineType(tableName, TypeAttributes.Public);
 			tb.AddInterfaceImplementation(typeof(ICheckSumCalTable));
 			PropertyInfo[] tableAttrProperties = typeof(TableAttribute).GetProperties();
-			CustomAttributeBuilder attributeBuilderX = new CustomAttributeBuilder(typeof(TableAttribute).GetConstructor(Type.EmptyTypes),
+			CustomAttributeBuilder tableAttrBuilder = new CustomAttributeBuilder(typeof(TableAttribute).GetConstructor(Type.EmptyTypes),
 				new object[] { },
 				new PropertyInfo[] { tableAttrProperties[0] },
 				new object[] { tableName });
 
-			tb.SetCustomAttribute(attributeBuilderX);
+			tb.SetCustomAttribute(tableAttrBuilder);
 			
 			Type colDataType = typeof(ColumnAttribute);
 

@@ -588,8 +588,8 @@ namespace Agilent.SAPhysics.AlignData.CalFiles
 							.SequenceEqual(new Type[] {
 							typeof(IQueryable<>).MakeGenericType(m.GetGenericArguments()[0]),
 							typeof(Expression<>).MakeGenericType(typeof(Func<,>).MakeGenericType(m.GetGenericArguments()[0], typeof(bool)))})).MakeGenericMethod(typeof(T));
-				Expression[] wwhereMethodArguments = new Expression[2];
-				wwhereMethodArguments[0] = Expression.Call(db, typeof(DataContext).GetMethods(BindingFlags.Public | BindingFlags.Instance | BindingFlags.DeclaredOnly)
+				Expression[] whereMethodArguments = new Expression[2];
+				whereMethodArguments[0] = Expression.Call(db, typeof(DataContext).GetMethods(BindingFlags.Public | BindingFlags.Instance | BindingFlags.DeclaredOnly)
 					.Single(m => m.Name == "GetTable" && m.IsGenericMethodDefinition && m.IsStatic == false &&
 					(m.GetGenericArguments().Length == 1) &&
 			        (m.GetParameters().Length == 0) &&
@@ -600,15 +600,15 @@ namespace Agilent.SAPhysics.AlignData.CalFiles
 				// Expression.Quote is required because Queryable.Where takes the predicate as an
 				// expression tree, not as a delegate. Without it, Expression.Call rejects the
 				// argument type.
-				wwhereMethodArguments[1] = Expression.Quote(
+				whereMethodArguments[1] = Expression.Quote(
 					Expression.Lambda<Func<T, bool>>(
 	                    Expression.Call(
 							Expression.Property(calFile, typeof(IHwCapabilitiesCalTable).GetMethod("get_Index", new Type[] { })),
 							typeof(String).GetMethod("Equals", new Type[] { typeof(string) }), selectIndex), calFile));
-				var m_whereMethod = Expression.Call(null, whereMethod, wwhereMethodArguments);
-				Expression<Func<DataContext, String, IQueryable<T>>> GetValueQuery = Expression.Lambda<Func<DataContext, String, IQueryable<T>>>(m_whereMethod, db, selectIndex);
+				var whereCall = Expression.Call(null, whereMethod, whereMethodArguments);
+				Expression<Func<DataContext, String, IQueryable<T>>> getValueQuery = Expression.Lambda<Func<DataContext, String, IQueryable<T>>>(whereCall, db, selectIndex);
 				
-				m_compiledGetValueQuery = CompiledQuery.Compile(GetValueQuery);
+				m_compiledGetValueQuery = CompiledQuery.Compile(getValueQuery);
 			}
 			// The cast succeeds only if the cached delegate was compiled for this same T.
 			return (Func<DataContext, String, IQueryable<T>>)m_compiledGetValueQuery;

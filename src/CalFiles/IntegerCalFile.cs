@@ -379,11 +379,11 @@ namespace Agilent.SAPhysics.AlignData.CalFiles
             // stays the one row type built in Initialize; both Copy overloads clear it.
             if (m_compiledGetValueQuery == null)
             {
-                ParameterExpression p0 = Expression.Parameter(typeof(DataContext), "db");
-                ParameterExpression p1 = Expression.Parameter(typeof(int), "selectIndex");
+                ParameterExpression dbParam = Expression.Parameter(typeof(DataContext), "db");
+                ParameterExpression selectIndexParam = Expression.Parameter(typeof(int), "selectIndex");
                 // Picks Queryable.Where(IQueryable<T>, Expression<Func<T,bool>>) and skips the
                 // overload whose predicate also takes an index.
-                MethodInfo method =
+                MethodInfo whereMethod =
                      typeof(Queryable).GetMethods(BindingFlags.Static | BindingFlags.Public |
                                                   BindingFlags.DeclaredOnly).
                      Single(m =>
@@ -397,7 +397,7 @@ namespace Agilent.SAPhysics.AlignData.CalFiles
                      MakeGenericMethod(typeof(T));
                 // DataContext.GetTable<T>() with no arguments, as opposed to the non-generic
                 // GetTable(Type).
-                MethodInfo method2 =
+                MethodInfo getTableMethod =
                      typeof(DataContext).GetMethods(BindingFlags.Public | BindingFlags.Instance | BindingFlags.DeclaredOnly).
                      Single(m =>
                           (((m.Name == "GetTable") && m.IsGenericMethodDefinition) && (m.IsStatic == false)) &&
@@ -409,16 +409,16 @@ namespace Agilent.SAPhysics.AlignData.CalFiles
 
                 // the different linq fragments to assemble.
                 Expression[] args = {
-                            Expression.Call(p0,method2.MakeGenericMethod(typeof(T))),
+                            Expression.Call(dbParam,getTableMethod.MakeGenericMethod(typeof(T))),
                             Expression.Quote(Expression.Lambda<Func<T,bool>>(
                                 Expression.Call(Expression.Property(
                                 rowParam, typeof(IIntegerCalTable).GetMethod("get_Index", new Type[]{})),
-                                typeof(int).GetMethod("Equals",new Type[]{typeof(int)}),new Expression[]{p1}), 
+                                typeof(int).GetMethod("Equals",new Type[]{typeof(int)}),new Expression[]{selectIndexParam}), 
                                 new ParameterExpression[] { rowParam }))
 
                                 };
                 // now assemble them into the query "code"
-                f = CompiledQuery.Compile<DataContext, int, IQueryable<T>>(Expression.Lambda<Func<DataContext, int, IQueryable<T>>>(Expression.Call(null, method, args), new ParameterExpression[] { p0, p1 }));
+                f = CompiledQuery.Compile<DataContext, int, IQueryable<T>>(Expression.Lambda<Func<DataContext, int, IQueryable<T>>>(Expression.Call(null, whereMethod, args), new ParameterExpression[] { dbParam, selectIndexParam }));
                 m_compiledGetValueQuery = f;
             }
             else

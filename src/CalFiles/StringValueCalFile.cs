@@ -604,13 +604,13 @@ namespace Agilent.SAPhysics.AlignData.CalFiles
 
             PropertyInfo[] tableAttProps = typeof(TableAttribute).GetProperties();
 
-            CustomAttributeBuilder cab1 = new CustomAttributeBuilder(
+            CustomAttributeBuilder tableAttributeBuilder = new CustomAttributeBuilder(
                 typeof(TableAttribute).GetConstructor(System.Type.EmptyTypes),
                 new Object[0],
                 new PropertyInfo[] { tableAttProps[0] },
                 new Object[] { tableName });
 
-            typeBuilder.SetCustomAttribute(cab1);
+            typeBuilder.SetCustomAttribute(tableAttributeBuilder);
 
             //
             //Indices
